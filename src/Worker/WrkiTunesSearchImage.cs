@@ -1,0 +1,123 @@
+namespace ALDATO.Worker
+{
+    using Logging;
+    using ALDATO.EcoSystem;
+    using ALDATO.Worker.iTunes;
+    using Symtevia.REST.Deserialize;
+    using Symtevia.REST.Http;
+    using System;
+    using System.Collections.Generic;
+    using System.Linq;
+    using System.Runtime.InteropServices;
+    using ToolBox;
+
+    [Worker("{4970E321-C10D-4697-9356-E78AD1447894}"), CacheAzure("WrkiTunesSearchImage_ImageQuery", 60), CacheLocal("WrkiTunesSearchImage_ImageQuery", 60)]
+    public class WrkiTunesSearchImage : WrkXxxxSearchBase
+    {
+        public const string CacheType_ImageQuery = "WrkiTunesSearchImage_ImageQuery";
+        public const string sGuid = "{4970E321-C10D-4697-9356-E78AD1447894}";
+        private static Throttle throttle;
+
+        public WrkiTunesSearchImage(IProcessWorker processWorker) : base(processWorker)
+        {
+        }
+
+        static WrkiTunesSearchImage()
+        {
+            // This throttle is separate from the Google one, so the two services do not slow each
+            // other down.
+            throttle = new Throttle(null, 3.0, typeof(WrkiTunesSearchImage).FullName, -1, 0.05);
+        }
+
+        public static Guid ID =>
+            new Guid("{4970E321-C10D-4697-9356-E78AD1447894}");
+
+        protected override void Init()
+        {
+        }
+
+        protected override ProceedingResult ProcessIntern(IJob job, IMediaItem mediaItem)
+        {
+            base.ProcessSpecial<WrkiTunesSearchImage>(job, mediaItem, 2, 2, false, InfoSource.WebSearchiTunesImage, new GetCoverImageLinksdelegate(WrkiTunesSearchImage.GetCoverImageLinks), null);
+            return ProceedingResult.Done;
+        }
+
+        protected override ProceedingResult ProcessInternAlbum(IJob job, IAlbumItem albumItem)
+        {
+            base.ProcessSpecial<WrkiTunesSearchImage>(job, albumItem, 2, 2, false, InfoSource.WebSearchiTunesImage, new GetCoverImageLinksdelegate(WrkiTunesSearchImage.GetCoverImageLinks), null);
+            return ProceedingResult.Done;
+        }
+
+        public static IEnumerable<WebImageInfo> GetCoverImageLinks(string query, IBinaryCache Cache, IJob job)
+        {
+            byte[] buffer;
+            string item = query;
+            if ((Cache != null) && Cache.Get("WrkiTunesSearchImage_ImageQuery", item, out buffer))
+            {
+                Log<WrkiTunesSearchImage>.LogInfo("For query {0} (Cache)", new object[] { item });
+                return ToolBox.Serialization.FromJson<IEnumerable<WebImageInfo>>(buffer);
+            }
+            SearchResponse response = null;
+            try
+            {
+                // A failed request is only logged. The empty list built below is then cached like
+                // a real answer, so the query is not retried while the entry lives.
+                response = GetResponse(query, job.CancellationToken);
+            }
+            catch (Exception exception)
+            {
+                Log<WrkDiscogsImageFromWebApi>.LogError("Web api response error: {0}", new object[] { exception });
+            }
+            List<WebImageInfo> list = new List<WebImageInfo>();
+            try
+            {
+                if ((response != null) && (response.Results != null))
+                {
+                    // Only the first two results are taken, even though up to ten are requested,
+                    // and only the 100px artwork link is kept. Any error while mapping is
+                    // swallowed, so a partial list can still be cached.
+                    response.Results.Take<ALDATO.Worker.iTunes.Result>(2).ForEach((x, i) => list.Add(new WebImageInfo { ImageUrl = x.artworkUrl100 }), null);
+                }
+            }
+            catch (Exception)
+            {
+            }
+            if (Cache != null)
+            {
+                Cache.Add("WrkiTunesSearchImage_ImageQuery", item, ToolBox.Serialization.ToJson(list));
+                Log<WrkiTunesSearchImage>.LogInfo("For query {0} add to cache", new object[] { item });
+            }
+            return list;
+        }
+
+        /// <summary>
+        /// The throttle covers both the request and the deserialisation, and it is released in
+        /// finally even when Execute throws.
+        /// </summary>
+        internal static SearchResponse GetResponse(string query, System.Threading.CancellationToken ct)
+        {
+            throttle.WaitOne();
+            try
+            {
+                using (Symtevia.REST.Http.RestClient client = new Symtevia.REST.Http.RestClient(new Uri("https://itunes.apple.com/search"), null))
+                {
+                    client.HeaderAcceptJson = true;
+                    client.DeserializerTypeForced = typeof(JsonDeserializer);
+                    client.Parameters.Add("media", "music");
+                    client.Parameters.Add("entity", "album");
+                    // The limit is sent as a string, while the caller uses at most two of the
+                    // results.
+                    client.Parameters.Add("limit", "10");
+                    client.Parameters.Add("term", query);
+                    RestResponse<SearchResponse> response = client.Execute<SearchResponse>(ct, null);
+                    Log<WrkDiscogsImageFromWebApi>.DataVerbose("{0}", response.Content);
+                    return response.Data;
+                }
+            }
+            finally
+            {
+                throttle.Release();
+            }
+        }
+    }
+}
