@@ -23,7 +23,7 @@ using ALDATO.Worker;
 
 using ToolBox;
 using ToolBox.Azure;
-using ToolBox.Azure.Queues;
+using Ixrolia.REST.Http;
 
 namespace ALDATO.EcoSystem
 {
@@ -397,6 +397,11 @@ namespace ALDATO.EcoSystem
         }
         return m_UserAgentVersion;
       }
+    }
+
+    public UserAgentInfo UserAgent()
+    {
+      return new UserAgentInfo() { Product = UserAgentProduct, Version = UserAgentVersion, From = UserAgentFrom ?? IxroliaComplainEMailAddress };
     }
 
     public string UserAgentFrom

@@ -62,10 +62,10 @@ namespace ALDATO.Worker
 
         static string FPCALC_KEY = @"fpcalc.exe";
         /// <summary>
-        /// Expects the fpcalc stdout lines FINGERPRINT= then DURATION=; the duration group allows
+        /// Expects the fpcalc stdout lines DURATION= then FINGERPRINT=; the duration group allows
         /// digits only, so a negative or fractional value fails the match.
         /// </summary>
-        static readonly Regex regexpFpCalc = new Regex(@"^FINGERPRINT=(?<fingerprint>[0-9a-zA-Z,-]+)\s+DURATION=(?<duration>[0-9]+)", RegexOptions.IgnoreCase | RegexOptions.Compiled | RegexOptions.CultureInvariant);
+        static readonly Regex regexpFpCalc = new Regex(@"^DURATION=(?<duration>[0-9]+)\s+FINGERPRINT=(?<fingerprint>[0-9a-zA-Z,-]+)", RegexOptions.IgnoreCase | RegexOptions.Compiled | RegexOptions.CultureInvariant);
 
         protected override void Init()
         {
@@ -317,8 +317,8 @@ namespace ALDATO.Worker
             
             // The top result is always kept; further ones only while their score stays above 0.7,
             // at most four in total. Example: scores 0.95, 0.8, 0.6 keep the first two.
-            IEnumerable<Result> results = compactResponse.results.OrderByDescending(e => e.score);
-            Result firstResult = results.First();
+            IEnumerable<AcoustID.Result> results = compactResponse.results.OrderByDescending(e => e.score);
+            AcoustID.Result firstResult = results.First();
             results = results.TakeWhile(e => (e == firstResult) || (e.score > 0.7m)).Take(4);
             // Errors from a single result are logged and do not stop the remaining results.
             results.ForEach(e =>

@@ -43,7 +43,7 @@ namespace ALDATO.Worker
             // CreatePictureProposal from the base class.
             this._wrkAzureTableBase = new WrkAzureTableBase<WrkAmazonImageFromAzureTable>(() =>
             {
-                return ALDATO.Worker.SO.Table_AmazonUrlInfo(true);
+                return SO.Table_AmazonUrlInfo(true);
             }, CreatePictureProposal, @"CalculateSharedAccessSignature");
         }
 

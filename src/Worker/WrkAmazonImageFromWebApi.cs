@@ -9,22 +9,21 @@ using System.Threading.Tasks;
 using ALDATO.Worker.Amazon;
 using System.Diagnostics;
 using ALDATO.Worker.Amazon.Response;
-using Symtevia.REST.Http;
+using Ixrolia.REST.Http;
 using System.Threading;
-using Symtevia.REST.Deserialize;
+using Ixrolia.REST.Deserialize;
 using ToolBox;
 using ToolBox.Azure;
 using ALDATO.Worker.MusicBrainz;
 using Microsoft.WindowsAzure.Storage.Table;
 using System.Xml.Linq;
-using ToolBox.IO;
 
 namespace ALDATO.Worker
 {
   [Worker(WrkAmazonImageFromWebApi.sGuid)]
   [ALDATO.EcoSystem.CacheAzureAttribute(WrkAmazonImageFromWebApi.CacheType_ImageLinks, 60)]
   [ALDATO.EcoSystem.CacheLocal(WrkAmazonImageFromWebApi.CacheType_ImageLinks, 60)]
-  public class WrkAmazonImageFromWebApi : WrkAmazonImageBase, ALDATOInterfaces.IBaseWorker, ALDATOInterfaces.IWorkerCoverArt
+  public partial class WrkAmazonImageFromWebApi : WrkAmazonImageBase, IBaseWorker, IWorkerCoverArt
   {
     public const string sGuid = "{D0ED5BA5-7F00-4754-A28F-42E1A5ABED60}";
     public static Guid ID { get { return new Guid(sGuid); } }

@@ -5,7 +5,6 @@ using Logging;
 using System;
 using System.Text.RegularExpressions;
 using Ixrolia.REST.Http;
-using ToolBox.Cache.Base;
 using ToolBox;
 using System.Collections.Generic;
 using System.Threading;

@@ -5,8 +5,8 @@ namespace ALDATO.Worker
     using ALDATO.Data;
     using ALDATO.EcoSystem;
     using ALDATO.Worker.Discogs;
-    using Symtevia.REST.Deserialize;
-    using Symtevia.REST.Http;
+    using Ixrolia.REST.Deserialize;
+    using Ixrolia.REST.Http;
     using System;
     using System.Collections.Generic;
     using System.Linq;
@@ -46,10 +46,10 @@ namespace ALDATO.Worker
             // yields an image with a URI, ExitEnumerationException stops the loop, so at most one
             // cover is added. Any exception is logged by the second delegate.
             dataIntfs.Where<ICoverArtHint>(s => s.Type == WellKnownCoverHintTypes.DiscogsLink).OrderByDescending<ICoverArtHint, double>(s => s.Score).ForEach(delegate (ICoverArtHint s, int i) {
-                Image image = GetOne(GetJsonResponse(job, mediaItem, WrkDiscogsImageBase.ReleaseIDFromUrl(s.URL)));
+                Image image = GetOne(GetJsonResponse(job, mediaItem, WrkDiscogsImageBase.ReleaseIDFromUrl(s.Url)));
                 if ((image != null) && !string.IsNullOrEmpty(image.Uri))
                 {
-                    mediaItem.AddDataInt(WellKnownDataKeys.CoverArt, new CoverArt(CoverArt.CoverSize.Big, image.Uri, CoverArt.CoverMethod.HttpDownload, CoverArt.CoverSource.Discogs));
+                    CreatePictureProposal(job, mediaItem, image.Uri, s.Url, s.GetDataIntf<ITagProposal>());
                     throw new ExitEnumerationException();
                 }
             }, delegate (Exception exception) {

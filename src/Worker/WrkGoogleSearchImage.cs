@@ -94,7 +94,7 @@ namespace ALDATO.Worker
 
         internal static string HtmlSearchRequest(string query, int resultCount, out string url, CancellationToken ct)
         {
-            using (Symtevia.REST.Http.RestClient client = new Symtevia.REST.Http.RestClient(new Uri("http://www.google.com/m/search"), null))
+            using (Ixrolia.REST.Http.RestClient client = new Ixrolia.REST.Http.RestClient(new Uri("http://www.google.com/m/search"), null))
             {
                 client.SetUserAgentComment("Mozilla/5.0 (ALDATO)");
                 client.Parameters.Add("q", query);

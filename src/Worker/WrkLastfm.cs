@@ -59,7 +59,7 @@ namespace ALDATO.Worker
     /// <summary>
     /// regex that extracts the audiofingerprint raw-value
     /// </summary>
-    public static Regex regFingerPrint = new Regex("^FINGERPRINT=(?'value'.+)$", RegexOptions.CultureInvariant | RegexOptions.Compiled | RegexOptions.IgnoreCase);
+    public static Regex regFingerPrint = new Regex("^FINGERPRINT=(?'value'.+)$", RegexOptions.Multiline | RegexOptions.CultureInvariant | RegexOptions.Compiled | RegexOptions.IgnoreCase);
     #endregion
 
     bool downloadImages = false;
@@ -267,15 +267,17 @@ namespace ALDATO.Worker
         using (new ErrorModeContext(ErrorModes.FailCriticalErrors | ErrorModes.NoGpFaultErrorBox))
         {
           exitCode = Toolbox.ExecCmdLineTool(fpcalcAbsoluteExePath, args, timeout, out stdOut, out stdErr);
-          if (exitCode != 0)
+          // fpcalc also ends with an error code when the audio is shorter than -length; its
+          // fingerprint is complete then.
+          if (exitCode != 0 && !regFingerPrint.IsMatch(stdOut))
           {
             Log<WrkLastfm>.LogError(string.Format("Fingerprint: {0} - Status: {1}", filename, stdErr));
             throw new OperationCanceledException("Fingerprint: Error occured");
           }
         }
       }
-      // regFingerPrint is anchored with ^ and $ without Multiline, so it only matches when stdOut
-      // is exactly one FINGERPRINT line; any extra output ends in the exception below.
+      // regFingerPrint is anchored with ^ and $ per line, so it takes the FINGERPRINT line of
+      // fpcalc's output; output without one ends in the exception below.
       var match = regFingerPrint.Match(stdOut);
 
       if (match.Success)

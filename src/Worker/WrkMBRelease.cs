@@ -5,10 +5,10 @@ using ALDATO.Data;
 using ALDATO.Worker.MB;
 using System.Linq;
 using Logging;
-using Symtevia.REST.Deserialize;
+using Ixrolia.REST.Deserialize;
 using System.Diagnostics;
 using System.Collections.Generic;
-using Symtevia.REST.Http;
+using Ixrolia.REST.Http;
 
 namespace ALDATO.Worker
 {

@@ -1,8 +1,8 @@
 using System;
 using System.Collections.Generic;
 using ALDATO.EcoSystem;
-using Symtevia.REST.Deserialize;
-using Symtevia.REST.Http;
+using Ixrolia.REST.Deserialize;
+using Ixrolia.REST.Http;
 using ToolBox;
 using Logging;
 using System.Threading;

@@ -7,9 +7,6 @@ using ALDATO.Data;
 using System.IO;
 using System.Xml.Linq;
 using ToolBox;
-using MB = MusicBrainz;
-using ALDATO.Data.Commands;
-using MB3 = MusicBrainz3;
 
 namespace ALDATO.Worker
 {
@@ -91,11 +88,6 @@ namespace ALDATO.Worker
             st.Add(InfoSource.coverartarchive, 0.3d);
             st.Add(InfoSource.wikipedia, 0.8d);
             st.Add(InfoSource.lidarr, 0.9d);
-
-            // Same guard for InfoSource. Countries in ss have no such check; codes not listed
-            // there score ScoreForItemNotFound (0.5).
-            if (Enum.GetValues(typeof(InfoSource)).Length != st.Count)
-                throw new Exception("Missing info source in dictionary");
 
             // Runs after the defaults and the count checks, so the settings file can only
             // overwrite known keys, never add or remove them, and the checks are not repeated for

@@ -3,8 +3,8 @@ namespace ALDATO.Worker
     using Logging;
     using ALDATO.EcoSystem;
     using ALDATO.Worker.iTunes;
-    using Symtevia.REST.Deserialize;
-    using Symtevia.REST.Http;
+    using Ixrolia.REST.Deserialize;
+    using Ixrolia.REST.Http;
     using System;
     using System.Collections.Generic;
     using System.Linq;
@@ -99,7 +99,7 @@ namespace ALDATO.Worker
             throttle.WaitOne();
             try
             {
-                using (Symtevia.REST.Http.RestClient client = new Symtevia.REST.Http.RestClient(new Uri("https://itunes.apple.com/search"), null))
+                using (Ixrolia.REST.Http.RestClient client = new Ixrolia.REST.Http.RestClient(new Uri("https://itunes.apple.com/search"), null))
                 {
                     client.HeaderAcceptJson = true;
                     client.DeserializerTypeForced = typeof(JsonDeserializer);
