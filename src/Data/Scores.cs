@@ -67,12 +67,13 @@ namespace ALDATO.Data
 		public double? ImageRatioDev { get; set; }
 
 		/// <summary>
-		/// A copy of the facts (not the score or the links).
+		/// A copy of the facts and the score (not the links).
 		/// </summary>
 		public static ScoreResult FromScoreResult(IScoreResult source)
 		{
 			return new ScoreResult
 			{
+				ScoreValue = source.ScoreValue,
 				IsOriginal = source.IsOriginal,
 				IsArtistSame = source.IsArtistSame,
 				Type = source.Type,

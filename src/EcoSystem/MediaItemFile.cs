@@ -549,6 +549,7 @@ namespace ALDATO.EcoSystem
 					file.RemoveTags(TagTypes.AllTags);
 					file.Save();
 					this.ReadFromTag(file.Tag);
+					this.HasOriginalData = false;
 				}
 			}
 		}

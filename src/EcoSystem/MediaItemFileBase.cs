@@ -56,9 +56,7 @@ namespace ALDATO.EcoSystem
 		public static bool CanHandleFileFormat(string filename)
 		{
 			string ext = Path.GetExtension(filename);
-			// IndexOf is a substring search, so any extension that appears within the accepted
-			// list string is accepted.
-			return !string.IsNullOrWhiteSpace(ext) && ListHelper.C_AcceptedFileExtensions.IndexOf(ext, StringComparison.InvariantCultureIgnoreCase) >= 0; // case insensitive
+			return !string.IsNullOrWhiteSpace(ext) && Array.Exists(ListHelper.C_AcceptedFileExtensions.Split(';'), e => string.Equals(e, ext, StringComparison.InvariantCultureIgnoreCase)); // case insensitive
 		}
 	}
 }

@@ -340,7 +340,7 @@ namespace ALDATO.Worker
                 Visible = visible,
                 NavigationAllowed = navigationAllowed,
                 Source = InfoSource.AcousticId,
-                Url = @"https://musicbrainz.org/" + uid.Value
+                Url = @"https://musicbrainz.org/release/" + uid.Value
             };
         }
 

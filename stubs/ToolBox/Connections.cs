@@ -116,7 +116,6 @@ namespace ToolBox
 namespace Ixrolia.REST.ToolBox
 {
 	using System;
-	using System.Threading;
 	using global::ToolBox;
 
 	/// <summary>The REST library's own dispatcher; every HTTP request raises it beside ToolBox's, with the same id.</summary>
@@ -126,17 +125,5 @@ namespace Ixrolia.REST.ToolBox
 
 		public static event EventHandler<ConnectionEventArgs> ConnectionStarting { add { Events.Starting += value; } remove { Events.Starting -= value; } }
 		public static event EventHandler<ConnectionEventArgs> ConnectionDone { add { Events.Done += value; } remove { Events.Done -= value; } }
-
-		public static long StartConnection(CancellationToken ct)
-		{
-			long id = ConnectionEvents.NewId();
-			Events.RaiseStarting(id, ct);
-			return id;
-		}
-
-		public static void StopConnection(long id, long? bytes)
-		{
-			Events.RaiseDone(id, bytes);
-		}
 	}
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using ALDATO.Data;
@@ -21,6 +22,7 @@ namespace ALDATO.Tests
 
 		public TestProcessWorker(bool withCache = false, bool useFullCache = false)
 		{
+			Directory.CreateDirectory(TestEnv.Temp);
 			if (withCache)
 			{
 				Cache = new BinaryCacheFiles(TestEnv.NewDir("cache"), CacheListStorageType.File);
