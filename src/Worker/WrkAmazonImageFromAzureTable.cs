@@ -44,7 +44,7 @@ namespace ALDATO.Worker
             this._wrkAzureTableBase = new WrkAzureTableBase<WrkAmazonImageFromAzureTable>(() =>
             {
                 return SO.Table_AmazonUrlInfo(true);
-            }, CreatePictureProposal, @"CalculateSharedAccessSignature");
+            }, CreatePictureProposal, CacheType_TableQuery);
         }
 
         protected override ProceedingResult ProcessIntern(IJob job, IMediaItem mediaItem)

@@ -30,7 +30,7 @@ namespace ALDATO.Worker
 		{
 			// Table lookups and proposal creation are delegated; CreatePictureProposal from the
 			// Discogs base builds the proposals.
-			_wrkAzureTableDiscogsImageBase = new WrkAzureTableBase<WrkDiscogsImageFromAzureTable>(() => SO.Table_DiscogsUrlInfo(true), CreatePictureProposal, sGuid);
+			_wrkAzureTableDiscogsImageBase = new WrkAzureTableBase<WrkDiscogsImageFromAzureTable>(() => SO.Table_DiscogsUrlInfo(true), CreatePictureProposal, CacheType_TableQuery);
 		}
 
 		protected override ProceedingResult ProcessIntern(IJob job, IMediaItem mediaItem)
