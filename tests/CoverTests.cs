@@ -80,23 +80,6 @@ namespace ALDATO.Tests
 			return "https://i.discogs.com/images/R-" + release + "-1101234567.jpg";
 		}
 
-		/// <summary>
-		/// Runs the action with the web services out of reach.
-		/// </summary>
-		static void Offline(Action action)
-		{
-			string standIn = Environment.GetEnvironmentVariable("WEB_STANDIN");
-			Environment.SetEnvironmentVariable("WEB_STANDIN", "http://127.0.0.1:9");
-			try
-			{
-				action();
-			}
-			finally
-			{
-				Environment.SetEnvironmentVariable("WEB_STANDIN", standIn);
-			}
-		}
-
 		[Fact]
 		public void CoverArtArchiveTakesBestDistinctReleases()
 		{
@@ -137,7 +120,7 @@ namespace ALDATO.Tests
 			Assert.All(pictures, e => Assert.Equal(300, Side(e.PictureData)));
 
 			// The answers and images come from the cache.
-			Offline(() => worker.Process(jobAgain, again));
+			StandIns.Offline(() => worker.Process(jobAgain, again));
 			Assert.Equal(pictures.Select(e => e.Url), Pictures(again, InfoSource.Amazon).Select(e => e.Url));
 
 			Assert.Equal(AmazonImage("B00COAST02"), WrkAmazonImageFromWebApi.GetImageUrlFromProductUrl("http://www.amazon.co.uk/gp/product/B00COAST02", CancellationToken.None));
@@ -282,7 +265,7 @@ namespace ALDATO.Tests
 			Assert.True(engine.Cache.Get(WrkGoogleSearchImage.CacheType_ImageQuery, "Quiet Harbour Harbour Lights", out byte[] googleLinks));
 
 			// The cached lists and images serve the same item again without a request.
-			Offline(() => workers.ToList().ForEach(e => e.Process(jobAgain, again)));
+			StandIns.Offline(() => workers.ToList().ForEach(e => e.Process(jobAgain, again)));
 			Assert.Empty(again.GetDataIntfs<IError>());
 			foreach (InfoSource source in sources)
 				Assert.Equal(Pictures(item, source).Select(e => e.Url), Pictures(again, source).Select(e => e.Url));
@@ -290,7 +273,7 @@ namespace ALDATO.Tests
 			// An album item searches for its own tag, with fewer pictures.
 			IAlbumItem album = again.CreateAlbumItem();
 			album.PrepareTag();
-			Offline(() => workers.ToList().ForEach(e => e.Process(jobAgain, album)));
+			StandIns.Offline(() => workers.ToList().ForEach(e => e.Process(jobAgain, album)));
 			Assert.Equal(new[] { DiscogsImage(1000101), AmazonImage("B00HARBUS5") }, Pictures(album, InfoSource.BingSearch).Select(e => e.Url));
 			Assert.Same(album._TagOriginal, Pictures(album, InfoSource.WebSearchGoogleImage)[0].GetDataIntf<ITagProposal>());
 		}

@@ -32,23 +32,6 @@ namespace ALDATO.Tests
 			return Proposals(item, InfoSource.AcousticId).Single(e => e.GetUIDIntfs(WellKnownUIDs.MB_Release).Single().Value == releaseId);
 		}
 
-		/// <summary>
-		/// Runs the action with the web services out of reach.
-		/// </summary>
-		static void Offline(Action action)
-		{
-			string standIn = Environment.GetEnvironmentVariable("WEB_STANDIN");
-			Environment.SetEnvironmentVariable("WEB_STANDIN", "http://127.0.0.1:9");
-			try
-			{
-				action();
-			}
-			finally
-			{
-				Environment.SetEnvironmentVariable("WEB_STANDIN", standIn);
-			}
-		}
-
 		[Fact]
 		public void AcoustIdProposesReleases()
 		{
@@ -89,7 +72,7 @@ namespace ALDATO.Tests
 			Assert.NotNull(item.LoadPrivateData(PrivateFrameIdents.AcoustIDResponse));
 			var again = new MediaItemFile(((IMediaFile)item).FilePath);
 			again.ReadMediaInfos();
-			Offline(() => Assert.Equal(ProceedingResult.Ready, worker.Process(job, again)));
+			StandIns.Offline(() => Assert.Equal(ProceedingResult.Ready, worker.Process(job, again)));
 			Assert.Empty(again.GetDataIntfs<IError>());
 			Assert.Equal(3, Proposals(again, InfoSource.AcousticId).Length);
 		}
@@ -187,7 +170,7 @@ namespace ALDATO.Tests
 			var later = new MediaItemFile(path);
 			later.ReadMediaInfos();
 			later.SavePrivateData(PrivateFrameIdents.AcoustIDResponse, null);
-			Offline(() => Assert.Equal(ProceedingResult.Ready, worker.Process(job, later)));
+			StandIns.Offline(() => Assert.Equal(ProceedingResult.Ready, worker.Process(job, later)));
 			Assert.Empty(later.GetDataIntfs<IError>());
 			ITagProposal german = Proposal(later, HarbourDE);
 			Assert.Equal("Harbour Lights (cached)", german.Album);
@@ -230,7 +213,7 @@ namespace ALDATO.Tests
 			// A second item of the file takes the answers from the cache and keeps them in the file.
 			var again = new MediaItemFile(((IMediaFile)item).FilePath);
 			again.ReadMediaInfos();
-			Offline(() => Assert.Equal(ProceedingResult.CurrentFullSuccess, worker.Process(job, again)));
+			StandIns.Offline(() => Assert.Equal(ProceedingResult.CurrentFullSuccess, worker.Process(job, again)));
 			Assert.Equal(proposal.ArtTitAlb, Proposals(again, InfoSource.Lastfm).Single().ArtTitAlb);
 			Assert.Contains("Morning Tide", Encoding.UTF8.GetString(again.LoadPrivateData(PrivateFrameIdents.LastfmResponse)));
 
@@ -295,7 +278,7 @@ namespace ALDATO.Tests
 			later.ReadMediaInfos();
 			job.Options.TakeReleases = 4;
 			job.Options.TakeCovers = 3;
-			Offline(() =>
+			StandIns.Offline(() =>
 			{
 				Recognize(engine, job, later);
 				Assert.Equal(ProceedingResult.Success, worker.Process(job, later));

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Text.RegularExpressions;
 using HtmlAgilityPack;
 using Logging;
 using Newtonsoft.Json.Linq;
@@ -11,9 +10,8 @@ namespace ALDATO.Worker
 	{
 		/// <summary>
 		/// Reads Bing's image result page: each result link (a.iusc) carries JSON in its attribute
-		/// "m" with the image ("murl") and the page showing it ("purl"); the result's "W x H px"
-		/// caption gives the size where present. Relative URLs are taken against requestUrl;
-		/// results whose image is one of Bing's own links are left out.
+		/// "m" with the image ("murl") and the page showing it ("purl"). Relative URLs are taken
+		/// against requestUrl; results whose image is one of Bing's own links are left out.
 		/// </summary>
 		internal static List<WebImageInfo> ParseHtml(string html, string requestUrl)
 		{
@@ -39,15 +37,7 @@ namespace ALDATO.Worker
 					if (imageUrl == null || BingRegex.IsMatch(imageUrl))
 						continue;
 
-					var info = new WebImageInfo { ImageUrl = imageUrl, RefererUrl = AbsoluteUrl((string)json["purl"], requestUrl) };
-					Match size = FindImageSize(link);
-					if (size != null)
-					{
-						var numbers = Regex.Matches(size.Value, @"\d+");
-						info.Width = int.Parse(numbers[0].Value);
-						info.Height = int.Parse(numbers[1].Value);
-					}
-					webInfos.Add(info);
+					webInfos.Add(new WebImageInfo { ImageUrl = imageUrl, RefererUrl = AbsoluteUrl((string)json["purl"], requestUrl) });
 				}
 				catch (Exception ex)
 				{
@@ -55,23 +45,6 @@ namespace ALDATO.Worker
 				}
 			}
 			return webInfos;
-		}
-
-		/// <summary>
-		/// The size caption in the smallest element around the link that holds no other result.
-		/// </summary>
-		static Match FindImageSize(HtmlNode link)
-		{
-			for (HtmlNode node = link.ParentNode; node != null && node.NodeType == HtmlNodeType.Element; node = node.ParentNode)
-			{
-				var results = node.SelectNodes(".//a[contains(concat(' ', normalize-space(@class), ' '), ' iusc ')]");
-				if (results != null && results.Count > 1)
-					break;
-				Match match = regExpImageSize.Match(HtmlEntity.DeEntitize(node.InnerText));
-				if (match.Success)
-					return match;
-			}
-			return null;
 		}
 
 		static string AbsoluteUrl(string url, string requestUrl)

@@ -16,11 +16,6 @@ namespace ALDATO.Worker
 	{
 		public string ImageUrl { get; set; }
 		public string RefererUrl { get; set; }
-		/// <summary>
-		/// Pixels, where the search page tells them.
-		/// </summary>
-		public int? Width { get; set; }
-		public int? Height { get; set; }
 	}
 
 	/// <summary>

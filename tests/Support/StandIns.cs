@@ -34,6 +34,23 @@ namespace ALDATO.Tests
 			}
 		}
 
+		/// <summary>
+		/// Runs the action with the web services out of reach.
+		/// </summary>
+		public static void Offline(Action action)
+		{
+			string standIn = Environment.GetEnvironmentVariable("WEB_STANDIN");
+			Environment.SetEnvironmentVariable("WEB_STANDIN", "http://127.0.0.1:9");
+			try
+			{
+				action();
+			}
+			finally
+			{
+				Environment.SetEnvironmentVariable("WEB_STANDIN", standIn);
+			}
+		}
+
 		static Process Start(string file, string arguments)
 		{
 			return Process.Start(new ProcessStartInfo(file, arguments) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardInput = true });
