@@ -2,6 +2,7 @@
 // the files named on its command line and hands them to the engine as one job.
 using System;
 using System.Linq;
+using ALDATO.Data;
 using ALDATO.EcoSystem;
 using ALDATO.Worker;
 
@@ -15,6 +16,12 @@ static class Program
 		foreach (var item in items)
 		{
 			item.ReadMediaInfos();
+			var error = item.GetDataIntf<IError>();
+			if (error != null)
+			{
+				Console.WriteLine("{0}: {1}", item.FileName, error.Message);
+				continue;
+			}
 			var tag = item._TagCurrent;
 			Console.WriteLine("{0} ({1}): {2}, track {3}/{4}, {5}, {6}, original data kept: {7}", item.FileName, item.FileSize, item.ArtTitAlb, tag.TrackNum, tag.TrackCount, tag.Year, tag.Genre, item.HasOriginalData);
 		}

@@ -301,6 +301,13 @@ namespace ALDATO.Tests
 			Assert.Contains(album.GetDataIntfs<IPictureProposal>(), p => p.Source == InfoSource.WebSearchiTunesImage && p.GetDataIntf<ITagProposal>() == tag);
 			Assert.Contains(album.GetDataIntfs<IResult>(), r => r._ScoreResult.ImageSource == InfoSource.Amazon);
 			Assert.Contains(album.GetDataIntfs<IResult>(), r => r._ScoreResult.ImageSource == InfoSource.WebSearchiTunesImage && r._ScoreResult.ScoreValue > 0);
+
+			// the folder read again as new items starts a new album
+			var again = tracks.Select(t => new MediaItemFile(((IMediaFile)t).FilePath)).ToList();
+			again.ForEach(t => t.ReadMediaInfos());
+			IAlbumItem second = again[0].CreateAlbumItem();
+			Assert.Null(again[1].CreateAlbumItem());
+			Assert.Equal(again, second.AlbumTracks);
 		}
 	}
 }

@@ -208,7 +208,6 @@ namespace ALDATO.Tests
 			Assert.Equal(ReleaseType.Album, score.Type);
 			Assert.Equal(new DateTime(2004, 3, 15), score.Date);
 			Assert.True(score.IsArtistSame);
-			Assert.Contains("Morning Tide", Encoding.UTF8.GetString(item.LoadPrivateData(PrivateFrameIdents.LastfmResponse)));
 
 			// A second item of the file takes the answers from the cache and keeps them in the file.
 			var again = new MediaItemFile(((IMediaFile)item).FilePath);

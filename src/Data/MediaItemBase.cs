@@ -61,14 +61,16 @@ namespace ALDATO.Data
 			set
 			{
 				state = value;
-				ProcessStateChanged?.Invoke(this, new ProcessStateChangedEventArgs() { NewProcessState = value });
+				if (ProcessStateChanged != null)
+					ProcessStateChanged(this, new ProcessStateChangedEventArgs() { NewProcessState = value });
 				OnPropertyChanged("State");
 			}
 		}
 
 		protected void OnPropertyChanged(string propertyName)
 		{
-			PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+			if (PropertyChanged != null)
+				PropertyChanged(this, new PropertyChangedEventArgs(propertyName));
 		}
 
 		public void AddExceptionError(Exception exception)

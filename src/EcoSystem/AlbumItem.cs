@@ -30,7 +30,8 @@ namespace ALDATO.EcoSystem
 			lock (albums)
 			{
 				AlbumItem album;
-				if (albums.TryGetValue(key, out album) && !album.tracks.Contains(track))
+				if (albums.TryGetValue(key, out album) && !album.tracks.Contains(track)
+					&& !(file != null && album.tracks.OfType<IMediaFile>().Any(t => t.FilePath == file.FilePath)))
 				{
 					album.tracks.Add(track);
 					return null;

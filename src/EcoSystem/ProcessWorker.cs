@@ -481,6 +481,8 @@ namespace ALDATO.EcoSystem
           res = Parallel.ForEach( rangePartitioner, options, ( m ) =>
           {
             _proceedingIntf.WorkWithMediaItem( job, m );
+            if( m.GetDataIntf<IResult>() != null )
+              Interlocked.Increment( ref mediaItemsParallel );
           } );
         }
         catch( Exception )

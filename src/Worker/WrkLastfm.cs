@@ -343,14 +343,6 @@ namespace ALDATO.Worker
         processWorker.Cache.AddString(CacheType_DataLookup, cacheKey, response.Content);
         Log<WrkLastfm>.LogInfo("LastFm response cached for fingerprint ({0})", cacheKey);
       }
-      try
-      {
-        mediaItem.SavePrivateData(PrivateFrameIdents.LastfmResponse, Encoding.UTF8.GetBytes(response.Content));
-      }
-      catch (Exception ex)
-      {
-        Log<WrkLastfm>.LogError(Extensions.GetCompleteMessage(ex, true));
-      }
       return response.Data;
     }
 

@@ -89,9 +89,9 @@ namespace ALDATO.Worker
             st.Add(InfoSource.wikipedia, 0.8d);
             st.Add(InfoSource.lidarr, 0.9d);
 
-            // Runs after the defaults and the count checks, so the settings file can only
-            // overwrite known keys, never add or remove them, and the checks are not repeated for
-            // file values.
+            // Runs after the defaults and the count checks, so the checks are not repeated for
+            // file values: the file overwrites the weights it names and removes none; an info
+            // source it names that has no weight yet is added.
             ReadScorerSettings();
         }
 		

@@ -70,9 +70,15 @@ namespace ALDATO.Worker
 				{
 					links = getCoverImageLinksFunc(q.query, processWorker.Cache, job) ?? Enumerable.Empty<WebImageInfo>();
 				}
-				catch (Exception ex) when (catchException && !(ex is OperationCanceledException))
+				catch (OperationCanceledException)
+				{
+					throw;
+				}
+				catch (Exception ex)
 				{
 					Log<T>.LogError("Image search for '{0}' failed: {1}", q.query, ex.GetCompleteMessage());
+					if (!catchException)
+						throw;
 					continue;
 				}
 
