@@ -188,9 +188,8 @@ namespace ALDATO.Tests
 			Assert.Same(german, album.GetDataIntfs<IResult>().Single()._PictureProposal);
 			Assert.Equal(new[] { HarbourUS, Coastal }, Pictures(album, InfoSource.Amazon).Select(Release).OrderBy(e => e));
 
-			// Without the rows the query result comes from the cache.
-			amazonRows.ToList().ForEach(e => amazonTable.Execute(TableOperation.Delete(e)));
-			discogsRows.ToList().ForEach(e => discogsTable.Execute(TableOperation.Delete(e)));
+			// Without the table the query result comes from the cache.
+			amazonTable.DeleteIfExists();
 			amazon.Process(jobAgain, again);
 			Assert.Equal(2, Pictures(again, InfoSource.Amazon).Length);
 		}
