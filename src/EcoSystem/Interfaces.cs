@@ -162,7 +162,6 @@ namespace ALDATO.EcoSystem
 	[AttributeUsage(AttributeTargets.Class, AllowMultiple = true, Inherited = true)]
 	public class CacheAzureAttribute : CacheValidationAttribute
 	{
-		public CacheAzureAttribute() { }
 		public CacheAzureAttribute(string cacheType, int validDays) : base(cacheType, validDays) { }
 	}
 

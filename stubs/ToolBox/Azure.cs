@@ -95,9 +95,9 @@ namespace ToolBox.Azure
 	}
 
 	/// <summary>
-	/// A table entity holding a plain object: its string members are stored as the Base64 of their
-	/// UTF-8 (as filters built with ToUtf8Base64 expect), other members as they are; the partition
-	/// and row keys are the Base64 of the members named in DefineTableKeys. Reading decodes them.
+	/// A table entity holding a plain object of string members: they are stored as the Base64 of
+	/// their UTF-8 (as filters built with ToUtf8Base64 expect); the partition and row keys are the
+	/// Base64 of the members named in DefineTableKeys. Reading decodes them.
 	/// </summary>
 	public class TableEntityWrapper<T> : ITableEntity where T : new()
 	{
@@ -150,9 +150,8 @@ namespace ToolBox.Azure
 		void SetKey(string property, string value)
 		{
 			ModelMembers.Member member = MemberNamed(property);
-			object converted;
-			if (member != null && !string.IsNullOrEmpty(value) && ModelMembers.TryConvert(Decode(value), member.Type, out converted))
-				member.Set(WrappedObject, converted);
+			if (member != null && !string.IsNullOrEmpty(value))
+				member.Set(WrappedObject, Decode(value));
 		}
 
 		static string Decode(string value)
@@ -173,22 +172,8 @@ namespace ToolBox.Azure
 			foreach (ModelMembers.Member member in ModelMembers.Of(typeof(T)))
 			{
 				EntityProperty property;
-				if (!properties.TryGetValue(member.Name, out property) || property.PropertyAsObject == null)
-					continue;
-				object value = property.PropertyAsObject;
-				Type type = Nullable.GetUnderlyingType(member.Type) ?? member.Type;
-				if (value is string s)
-				{
-					object converted;
-					if (ModelMembers.TryConvert(Decode(s), member.Type, out converted))
-						member.Set(WrappedObject, converted);
-				}
-				else if (type.IsInstanceOfType(value))
-					member.Set(WrappedObject, value);
-				else if (value is DateTimeOffset dto && type == typeof(DateTime))
-					member.Set(WrappedObject, dto.UtcDateTime);
-				else if (value is IConvertible && typeof(IConvertible).IsAssignableFrom(type) && !type.IsEnum)
-					member.Set(WrappedObject, Convert.ChangeType(value, type));
+				if (properties.TryGetValue(member.Name, out property) && property.StringValue != null)
+					member.Set(WrappedObject, Decode(property.StringValue));
 			}
 		}
 
@@ -197,23 +182,8 @@ namespace ToolBox.Azure
 			var result = new Dictionary<string, EntityProperty>();
 			foreach (ModelMembers.Member member in ModelMembers.Of(typeof(T)))
 			{
-				object value = member.Get(WrappedObject);
-				if (value == null)
-					continue;
-				if (value is string s)
+				if (member.Get(WrappedObject) is string s)
 					result[member.Name] = new EntityProperty(s.ToUtf8Base64());
-				else if (value is Enum)
-					result[member.Name] = new EntityProperty(value.ToString().ToUtf8Base64());
-				else
-				{
-					try
-					{
-						result[member.Name] = EntityProperty.CreateEntityPropertyFromObject(value);
-					}
-					catch (NotSupportedException)
-					{
-					}
-				}
 			}
 			return result;
 		}

@@ -153,14 +153,12 @@ namespace ToolBox
 		public BinaryCacheFiles(string path, CacheListStorageType storageType)
 		{
 			Filepath = path;
-			StorageType = storageType;
 		}
 
 		public string Filepath { get; }
-		public CacheListStorageType StorageType { get; }
 		/// <summary>Upper bound of the stored data in bytes that Reorganize trims to; null = no bound.</summary>
 		public long? CacheDataSize { get; set; }
-		/// <summary>Limits the file operations when set.</summary>
+		/// <summary>Not used here: the file operations are not limited.</summary>
 		public Throttle Throttle { get; set; }
 
 		string IndexFile => Path.Combine(Filepath, "index.json");
@@ -222,7 +220,7 @@ namespace ToolBox
 			}
 			try
 			{
-				data = Unpack(Io(() => File.ReadAllBytes(FileOf(id))), entry.Compressed);
+				data = Unpack(File.ReadAllBytes(FileOf(id)), entry.Compressed);
 				return true;
 			}
 			catch (Exception ex)
@@ -243,14 +241,10 @@ namespace ToolBox
 			try
 			{
 				Directory.CreateDirectory(Filepath);
-				Io(() =>
-				{
-					if (stored != null)
-						File.WriteAllBytes(FileOf(id), stored);
-					else
-						File.Delete(FileOf(id));
-					return true;
-				});
+				if (stored != null)
+					File.WriteAllBytes(FileOf(id), stored);
+				else
+					File.Delete(FileOf(id));
 				lock (sync)
 				{
 					Index[id] = new Entry
@@ -327,25 +321,11 @@ namespace ToolBox
 			{
 			}
 		}
-
-		T Io<T>(Func<T> action)
-		{
-			Throttle?.WaitOne();
-			try
-			{
-				return action();
-			}
-			finally
-			{
-				Throttle?.Release();
-			}
-		}
 	}
 
 	/// <summary>
 	/// A local cache in front of a second one: reads try the local first and copy hits from the
-	/// second into the local; writes go to both. With LearnFromLocal, local hits are copied into
-	/// the second cache too.
+	/// second into the local; writes go to both.
 	/// </summary>
 	public class TwoStepBinaryCache : BinaryCacheBase
 	{
@@ -358,16 +338,13 @@ namespace ToolBox
 			this.second = second;
 		}
 
+		/// <summary>Not used here: local hits are not copied into the second cache.</summary>
 		public bool LearnFromLocal { get; set; }
 
 		public override bool Get(string type, string key, out byte[] data)
 		{
 			if (local.Get(type, key, out data))
-			{
-				if (LearnFromLocal)
-					second.Add(type, key, data);
 				return true;
-			}
 			if (!second.Get(type, key, out data))
 				return false;
 			local.Add(type, key, data);

@@ -9,8 +9,6 @@ namespace ToolBox
 	{
 		public long Id { get; internal set; }
 		public CancellationToken CancellationToken { get; internal set; }
-		/// <summary>Bytes transferred, set when the connection is done (null when unknown).</summary>
-		public long? Bytes { get; internal set; }
 	}
 
 	/// <summary>One dispatcher's events; the two public dispatchers each hold one.</summary>
@@ -31,9 +29,9 @@ namespace ToolBox
 			Starting?.Invoke(null, new ConnectionEventArgs { Id = id, CancellationToken = ct });
 		}
 
-		internal void RaiseDone(long id, long? bytes)
+		internal void RaiseDone(long id)
 		{
-			Done?.Invoke(null, new ConnectionEventArgs { Id = id, Bytes = bytes });
+			Done?.Invoke(null, new ConnectionEventArgs { Id = id });
 		}
 	}
 
@@ -54,7 +52,7 @@ namespace ToolBox
 
 		public static void StopConnection(long id, long? bytes)
 		{
-			Events.RaiseDone(id, bytes);
+			Events.RaiseDone(id);
 		}
 	}
 

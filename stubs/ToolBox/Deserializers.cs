@@ -51,8 +51,8 @@ namespace Ixrolia.REST.Deserialize
 			Type itemType = ModelMembers.ItemType(type);
 			if (itemType != null)
 			{
-				value = MakeList(type, itemType, element.Elements());
-				return value != null;
+				value = MakeList(itemType, element.Elements());
+				return true;
 			}
 			value = ModelMembers.Create(type);
 			if (value == null)
@@ -62,7 +62,7 @@ namespace Ixrolia.REST.Deserialize
 			return true;
 		}
 
-		object MakeList(Type listType, Type itemType, IEnumerable<XElement> elements)
+		object MakeList(Type itemType, IEnumerable<XElement> elements)
 		{
 			var items = new List<object>();
 			foreach (XElement e in elements)
@@ -71,7 +71,7 @@ namespace Ixrolia.REST.Deserialize
 				if (TryMap(e, itemType, out item))
 					items.Add(item);
 			}
-			return ModelMembers.MakeList(listType, itemType, items);
+			return ModelMembers.MakeList(itemType, items);
 		}
 
 		void Fill(object target, ModelMembers.Member member, XElement element)
@@ -81,8 +81,8 @@ namespace Ixrolia.REST.Deserialize
 			if (itemType != null)
 			{
 				IEnumerable<XElement> items = FindItems(element, member, itemType);
-				if (items != null && (value = MakeList(member.Type, itemType, items)) != null)
-					member.Set(target, value);
+				if (items != null)
+					member.Set(target, MakeList(itemType, items));
 			}
 			else if (ModelMembers.IsSimple(member.Type))
 			{
@@ -212,14 +212,6 @@ namespace Ixrolia.REST.Deserialize
 			{
 				return ModelMembers.Norm(propertyName);
 			}
-
-			protected override JsonProperty CreateProperty(MemberInfo member, MemberSerialization memberSerialization)
-			{
-				JsonProperty property = base.CreateProperty(member, memberSerialization);
-				if (!property.Writable && member is PropertyInfo p && p.GetSetMethod(true) != null)
-					property.Writable = true;
-				return property;
-			}
 		}
 	}
 
@@ -236,7 +228,6 @@ namespace Ixrolia.REST.Deserialize
 		}
 
 		static readonly ConcurrentDictionary<Type, Member[]> Cache = new ConcurrentDictionary<Type, Member[]>();
-		static readonly string[] AliasProperties = { "Name", "ElementName", "AttributeName", "PropertyName" };
 
 		internal static string Norm(string name)
 		{
@@ -258,7 +249,7 @@ namespace Ixrolia.REST.Deserialize
 			}
 		}
 
-		/// <summary>Settable public instance properties (setter of any visibility) and public fields; aliases from Name-like attribute properties ([XmlElement], [DataMember], [JsonProperty], ...).</summary>
+		/// <summary>Settable public instance properties (setter of any visibility) and public fields.</summary>
 		internal static Member[] Of(Type type)
 		{
 			return Cache.GetOrAdd(type, t =>
@@ -273,12 +264,7 @@ namespace Ixrolia.REST.Deserialize
 
 		static Member Make(MemberInfo info, Type type, Action<object, object> set, Func<object, object> get)
 		{
-			var names = new HashSet<string> { Norm(info.Name) };
-			foreach (object attribute in info.GetCustomAttributes(true))
-				foreach (string property in AliasProperties)
-					if (attribute.GetType().GetProperty(property)?.GetValue(attribute) is string alias && alias.Length > 0)
-						names.Add(Norm(alias));
-			return new Member { Name = info.Name, Names = names, Type = type, Set = set, Get = get };
+			return new Member { Name = info.Name, Names = new HashSet<string> { Norm(info.Name) }, Type = type, Set = set, Get = get };
 		}
 
 		internal static object Create(Type type)
@@ -296,46 +282,21 @@ namespace Ixrolia.REST.Deserialize
 		internal static bool IsSimple(Type type)
 		{
 			Type u = Nullable.GetUnderlyingType(type) ?? type;
-			return u.IsPrimitive || u.IsEnum || u == typeof(string) || u == typeof(decimal) || u == typeof(DateTime)
-				|| u == typeof(DateTimeOffset) || u == typeof(Guid) || u == typeof(TimeSpan) || u == typeof(Uri);
+			return u.IsPrimitive || u == typeof(string) || u == typeof(decimal);
 		}
 
-		/// <summary>The item type of an array or a generic collection (not a dictionary), else null.</summary>
+		/// <summary>The item type of a List&lt;T&gt;, else null.</summary>
 		internal static Type ItemType(Type type)
 		{
-			if (type == typeof(string))
-				return null;
-			if (type.IsArray)
-				return type.GetElementType();
-			if (!type.IsGenericType || typeof(IDictionary).IsAssignableFrom(type))
-				return null;
-			Type enumerable = type.IsInterface && type.GetGenericTypeDefinition() == typeof(IEnumerable<>)
-				? type
-				: type.GetInterfaces().FirstOrDefault(i => i.IsGenericType && i.GetGenericTypeDefinition() == typeof(IEnumerable<>));
-			Type item = enumerable?.GetGenericArguments()[0];
-			return item != null && item.IsGenericType && item.GetGenericTypeDefinition() == typeof(KeyValuePair<,>) ? null : item;
+			return type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>) ? type.GetGenericArguments()[0] : null;
 		}
 
-		internal static object MakeList(Type listType, Type itemType, IList<object> items)
+		internal static object MakeList(Type itemType, IList<object> items)
 		{
 			var list = (IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(itemType));
 			foreach (object item in items)
 				list.Add(item);
-			if (listType.IsArray)
-			{
-				Array array = Array.CreateInstance(itemType, list.Count);
-				list.CopyTo(array, 0);
-				return array;
-			}
-			if (listType.IsAssignableFrom(list.GetType()))
-				return list;
-			if (!listType.IsAbstract && typeof(IList).IsAssignableFrom(listType) && Create(listType) is IList other)
-			{
-				foreach (object item in items)
-					other.Add(item);
-				return other;
-			}
-			return null;
+			return list;
 		}
 
 		/// <summary>Parses text invariantly into a simple type; false when it does not parse.</summary>
@@ -354,25 +315,10 @@ namespace Ixrolia.REST.Deserialize
 			CultureInfo ic = CultureInfo.InvariantCulture;
 			try
 			{
-				if (u.IsEnum)
-					value = Enum.GetNames(u).Where(n => Norm(n) == Norm(text)).Select(n => Enum.Parse(u, n)).FirstOrDefault()
-						?? (char.IsDigit(text[0]) || text[0] == '-' ? Enum.ToObject(u, long.Parse(text, ic)) : null);
-				else if (u == typeof(bool))
+				if (u == typeof(bool))
 					value = text == "1" || text.Equals("yes", StringComparison.OrdinalIgnoreCase) ? true
 						: text == "0" || text.Equals("no", StringComparison.OrdinalIgnoreCase) ? false
 						: (object)bool.Parse(text);
-				else if (u == typeof(DateTime))
-					value = ParseDate(text);
-				else if (u == typeof(DateTimeOffset))
-					value = DateTimeOffset.Parse(text, ic);
-				else if (u == typeof(Guid))
-					value = Guid.Parse(text);
-				else if (u == typeof(TimeSpan))
-					value = TimeSpan.Parse(text, ic);
-				else if (u == typeof(Uri))
-					value = new Uri(text, UriKind.RelativeOrAbsolute);
-				else if (u == typeof(char))
-					value = text[0];
 				else if (u == typeof(double) || u == typeof(float))
 					value = Convert.ChangeType(double.Parse(text, NumberStyles.Float | NumberStyles.AllowThousands, ic), u, ic);
 				else if (u.IsPrimitive || u == typeof(decimal))
@@ -383,17 +329,6 @@ namespace Ixrolia.REST.Deserialize
 			{
 				return false;
 			}
-		}
-
-		static object ParseDate(string text)
-		{
-			CultureInfo ic = CultureInfo.InvariantCulture;
-			DateTime date;
-			if (DateTime.TryParseExact(text, new[] { "yyyy", "yyyy-MM", "yyyy-MM-dd" }, ic, DateTimeStyles.None, out date)
-				|| DateTime.TryParse(text, ic, DateTimeStyles.RoundtripKind, out date)
-				|| DateTime.TryParse(text.Replace(",", ""), ic, DateTimeStyles.AllowWhiteSpaces, out date))
-				return date;
-			return null;
 		}
 	}
 }

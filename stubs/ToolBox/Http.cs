@@ -27,19 +27,16 @@ namespace ToolBox
 		{
 			request.RequestUri = StandIn(request.RequestUri);
 			long id = ConnectionEvents.NewId();
-			long? bytes = null;
 			try
 			{
 				Dispatcher.Events.RaiseStarting(id, ct);
 				RestDispatcher.Events.RaiseStarting(id, ct);
-				HttpResponseMessage response = client.SendAsync(request, ct).GetAwaiter().GetResult();
-				bytes = response.Content?.Headers.ContentLength;
-				return response;
+				return client.SendAsync(request, ct).GetAwaiter().GetResult();
 			}
 			finally
 			{
-				RestDispatcher.Events.RaiseDone(id, bytes);
-				Dispatcher.Events.RaiseDone(id, bytes);
+				RestDispatcher.Events.RaiseDone(id);
+				Dispatcher.Events.RaiseDone(id);
 			}
 		}
 
@@ -89,14 +86,6 @@ namespace Ixrolia.REST.Http
 
 	public class ParameterList : List<KeyValuePair<string, object>>
 	{
-		public ParameterList()
-		{
-		}
-
-		public ParameterList(IEnumerable<KeyValuePair<string, object>> items) : base(items)
-		{
-		}
-
 		public void Add(string name, object value)
 		{
 			Add(new KeyValuePair<string, object>(name, value));
@@ -182,7 +171,7 @@ namespace Ixrolia.REST.Http
 			var response = new RestResponse<T> { Url = url, HttpMessage = message, Content = message.Content?.ReadAsStringAsync().GetAwaiter().GetResult() };
 			if (!message.IsSuccessStatusCode && !ExpectedStatusCodes.Contains(message.StatusCode))
 				return response;
-			Type deserializerType = DeserializerTypeForced ?? ChooseDeserializer(message.Content?.Headers.ContentType, response.Content);
+			Type deserializerType = DeserializerTypeForced ?? ChooseDeserializer(message.Content?.Headers.ContentType);
 			if (deserializerType == null || string.IsNullOrWhiteSpace(response.Content))
 				return response;
 			try
@@ -259,29 +248,21 @@ namespace Ixrolia.REST.Http
 			return Http.SendLimited(message, ct);
 		}
 
-		Type ChooseDeserializer(MediaTypeHeaderValue contentType, string content)
+		Type ChooseDeserializer(MediaTypeHeaderValue contentType)
 		{
-			if (contentType != null)
-			{
-				string full = contentType.ToString().Replace(" ", "");
-				foreach (var pair in DeserializerTypes)
-					if (string.Equals(pair.Key.Replace(" ", ""), full, StringComparison.OrdinalIgnoreCase))
-						return pair.Value;
-				foreach (var pair in DeserializerTypes)
-					if (string.Equals(pair.Key.Split(';')[0].Trim(), contentType.MediaType, StringComparison.OrdinalIgnoreCase))
-						return pair.Value;
-				string media = contentType.MediaType?.ToLowerInvariant() ?? string.Empty;
-				if (media.Contains("xml"))
-					return typeof(XmlDeserializer);
-				if (media.Contains("json") || media.Contains("javascript"))
-					return typeof(JsonDeserializer);
-			}
-			string start = content?.TrimStart();
-			if (string.IsNullOrEmpty(start))
+			if (contentType == null)
 				return null;
-			if (start[0] == '<')
+			string full = contentType.ToString().Replace(" ", "");
+			foreach (var pair in DeserializerTypes)
+				if (string.Equals(pair.Key.Replace(" ", ""), full, StringComparison.OrdinalIgnoreCase))
+					return pair.Value;
+			foreach (var pair in DeserializerTypes)
+				if (string.Equals(pair.Key.Split(';')[0].Trim(), contentType.MediaType, StringComparison.OrdinalIgnoreCase))
+					return pair.Value;
+			string media = contentType.MediaType?.ToLowerInvariant() ?? string.Empty;
+			if (media.Contains("xml"))
 				return typeof(XmlDeserializer);
-			if (start[0] == '{' || start[0] == '[')
+			if (media.Contains("json"))
 				return typeof(JsonDeserializer);
 			return null;
 		}

@@ -47,11 +47,9 @@ namespace ToolBox
 	{
 		protected Criterion(string name, double weight)
 		{
-			Name = name;
 			Weight = weight;
 		}
 
-		public string Name { get; }
 		public double Weight { get; }
 		/// <summary>Which items this criterion scores; null = all.</summary>
 		public Func<object, bool> HandleItem { get; set; }

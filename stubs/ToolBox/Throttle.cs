@@ -71,10 +71,5 @@ namespace ToolBox
 				Monitor.PulseAll(sync);
 			}
 		}
-
-		public override string ToString()
-		{
-			return string.Format("{0} (max {1}, every {2:0.###} s)", Name, maxConcurrent?.ToString() ?? "unlimited", intervalSeconds);
-		}
 	}
 }

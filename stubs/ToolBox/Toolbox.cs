@@ -103,7 +103,7 @@ namespace ToolBox
 		}
 	}
 
-	/// <summary>Formats a byte count with format "fs" as e.g. "1.2 KB".</summary>
+	/// <summary>Formats a byte count (format "fs") as e.g. "1.2 KB".</summary>
 	public class FileSizeFormatProvider : IFormatProvider, ICustomFormatter
 	{
 		static readonly string[] Units = { "B", "KB", "MB", "GB", "TB" };
@@ -115,8 +115,6 @@ namespace ToolBox
 
 		public string Format(string format, object arg, IFormatProvider formatProvider)
 		{
-			if (format != "fs" || !(arg is IConvertible) || arg is string)
-				return arg is IFormattable f ? f.ToString(format, CultureInfo.CurrentCulture) : arg?.ToString() ?? string.Empty;
 			double size = Convert.ToDouble(arg, CultureInfo.InvariantCulture);
 			int unit = 0;
 			while (Math.Abs(size) >= 1024 && unit < Units.Length - 1)
@@ -131,11 +129,8 @@ namespace ToolBox
 	[Flags]
 	public enum ErrorModes : uint
 	{
-		SystemDefault = 0x0,
 		FailCriticalErrors = 0x0001,
-		NoGpFaultErrorBox = 0x0002,
-		NoAlignmentFaultExcept = 0x0004,
-		NoOpenFileErrorBox = 0x8000
+		NoGpFaultErrorBox = 0x0002
 	}
 
 	/// <summary>Plain stand-in for the Windows error-mode switch (SetErrorMode): there is nothing to switch here.</summary>

@@ -32,7 +32,6 @@ namespace ALDATO.Worker.AcoustID
 
 	public class Error
 	{
-		public int? code { get; set; }
 		public string message { get; set; }
 	}
 
@@ -45,14 +44,12 @@ namespace ALDATO.Worker.AcoustID
 
 	public class Recording
 	{
-		public string id { get; set; }
 		public string title { get; set; }
 		public List<ReleaseGroup> releasegroups { get; set; }
 	}
 
 	public class ReleaseGroup
 	{
-		public string id { get; set; }
 		public string type { get; set; }
 		public string title { get; set; }
 		public List<Release> releases { get; set; }
@@ -108,14 +105,12 @@ namespace ALDATO.Worker.AcoustID
 
 	public class Medium
 	{
-		public int? position { get; set; }
 		public int? track_count { get; set; }
 		public List<Track> tracks { get; set; }
 	}
 
 	public class Track
 	{
-		public string id { get; set; }
 		public int? position { get; set; }
 		public string title { get; set; }
 		public List<Artist> artists { get; set; }
@@ -123,7 +118,6 @@ namespace ALDATO.Worker.AcoustID
 
 	public class Artist
 	{
-		public string id { get; set; }
 		public string name { get; set; }
 	}
 }

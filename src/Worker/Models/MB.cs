@@ -12,7 +12,6 @@ namespace ALDATO.Worker.MB
 
 	public class MBRelease
 	{
-		public string id { get; set; }
 		public string title { get; set; }
 		public string asin { get; set; }
 		/// <summary>
