@@ -40,12 +40,6 @@ namespace WebStandIn
                 {
                     img.Release = rel;
                     cat.ImagesByUrl[UrlKey(img.Url)] = img;
-                    if (img.Url150 != null)
-                    {
-                        double f = 150.0 / Math.Max(img.Width, img.Height);
-                        cat.ImagesByUrl[UrlKey(img.Url150)] = new Img { Source = img.Source, Url = img.Url150, Release = rel,
-                            Width = Math.Max(1, (int)Math.Round(img.Width * f)), Height = Math.Max(1, (int)Math.Round(img.Height * f)) };
-                    }
                 }
             return cat;
         }
@@ -84,8 +78,7 @@ namespace WebStandIn
     }
 
     class AmazonKeys { public string AccessKeyId, SecretKey; public int TimestampToleranceMinutes = 15; }
-    class Artist { public string Id, Name, SortName; public long? ItunesId; }
-    class Label { public string Id, Name; }
+    class Artist { public string Id, Name; }
     class Track { public int Position; public string Id, Recording; }
 
     class Recording
@@ -98,8 +91,7 @@ namespace WebStandIn
 
     class Release
     {
-        public string Id, ReleaseGroupId, Title, Artist, Type, Status, Date, Country, Format, Barcode, CatalogNumber, Genre, Annotation, Asin, LastfmId;
-        public Label Label;
+        public string Id, ReleaseGroupId, Title, Artist, Type, Date, Country, Format, Asin, LastfmId;
         public long? DiscogsId, ItunesId;
         public int[] CaaFront;
         public List<Track> Tracks = new List<Track>();
@@ -110,7 +102,6 @@ namespace WebStandIn
         public IEnumerable<Img> ImagesOf(string source) => Images.Where(i => i.Source == source);
         /// <summary>The largest picture of the release: the one the image searches find.</summary>
         public Img Largest => Images.OrderByDescending(i => i.Width * i.Height).FirstOrDefault();
-        public Img Smallest => Images.OrderBy(i => i.Width * i.Height).FirstOrDefault();
 
         /// <summary>The release's picture colour, derived from its id.</summary>
         public System.Drawing.Color Colour
@@ -127,7 +118,7 @@ namespace WebStandIn
 
     class Img
     {
-        public string Source, Type, Size, Url, Url150;
+        public string Source, Type, Size, Url;
         public int Width, Height;
         [JsonIgnore] public Release Release;
     }

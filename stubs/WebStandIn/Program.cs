@@ -5,15 +5,13 @@
 // WEB_STANDIN layout: a request for scheme://host/path?query arrives as /host/path?query. Every answer
 // is computed from the request and catalogue.json (see Services.cs).
 //
-// Usage: WebStandIn.exe <port> [catalogue.json] [--discogs-images-per-day=N] [-v]
+// Usage: WebStandIn.exe <port> [catalogue.json]
 //   port 0 picks a free port. Prints "listening on http://127.0.0.1:<port>/" once ready; stops at the
-//   end of its standard input (unless that is /dev/null) or on SIGTERM / Ctrl-C. -v logs each request
-//   to stderr.
+//   end of its standard input (unless that is /dev/null) or on SIGTERM / Ctrl-C.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -29,17 +27,13 @@ namespace WebStandIn
     {
         static int Main(string[] args)
         {
-            var positional = args.Where(a => !a.StartsWith("-")).ToList();
-            if (positional.Count < 1 || !int.TryParse(positional[0], out var port))
+            if (args.Length < 1 || !int.TryParse(args[0], out var port))
             {
-                Console.Error.WriteLine("usage: WebStandIn.exe <port> [catalogue.json] [--discogs-images-per-day=N] [-v]");
+                Console.Error.WriteLine("usage: WebStandIn.exe <port> [catalogue.json]");
                 return 2;
             }
-            bool verbose = args.Contains("-v");
-            var cataloguePath = positional.Count > 1 ? positional[1] : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "catalogue.json");
+            var cataloguePath = args.Length > 1 ? args[1] : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "catalogue.json");
             var catalogue = Catalogue.Load(cataloguePath);
-            var perDay = args.FirstOrDefault(a => a.StartsWith("--discogs-images-per-day="));
-            if (perDay != null) catalogue.DiscogsImagesPerDay = int.Parse(perDay.Split('=')[1]);
             catalogue.TakeFingerprints();
             var services = new Services(catalogue);
 
@@ -57,7 +51,7 @@ namespace WebStandIn
                 {
                     HttpListenerContext ctx;
                     try { ctx = listener.GetContext(); } catch { break; }
-                    ThreadPool.QueueUserWorkItem(_ => Serve(services, ctx, verbose));
+                    ThreadPool.QueueUserWorkItem(_ => Serve(services, ctx));
                 }
             }) { IsBackground = true }.Start();
 
@@ -83,14 +77,12 @@ namespace WebStandIn
             catch { return false; }
         }
 
-        static void Serve(Services services, HttpListenerContext ctx, bool verbose)
+        static void Serve(Services services, HttpListenerContext ctx)
         {
             Resp resp;
-            Req req = null;
             try
             {
-                req = Req.From(ctx.Request);
-                resp = services.Handle(req);
+                resp = services.Handle(Req.From(ctx.Request));
             }
             catch (Exception ex)
             {
@@ -103,11 +95,10 @@ namespace WebStandIn
                 r.ContentType = resp.ContentType;
                 foreach (var h in resp.Headers) r.Headers[h.Key] = h.Value;
                 r.ContentLength64 = resp.Body.Length;
-                if (ctx.Request.HttpMethod != "HEAD") r.OutputStream.Write(resp.Body, 0, resp.Body.Length);
+                r.OutputStream.Write(resp.Body, 0, resp.Body.Length);
                 r.Close();
             }
-            catch (Exception ex) { if (verbose) Console.Error.WriteLine("write failed: " + ex.Message); }
-            if (verbose) Console.Error.WriteLine("{0} /{1}{2} -> {3} {4}", req?.Method, req?.Host, req?.Path, resp.Status, resp.ContentType);
+            catch (Exception) { }
         }
     }
 
@@ -117,17 +108,15 @@ namespace WebStandIn
         public string Method, Host, Path, RawQuery;
         /// <summary>Query (and, for form posts, body) parameters in their order, percent-decoded ('+' = space).</summary>
         public List<KeyValuePair<string, string>> Params = new List<KeyValuePair<string, string>>();
-        public System.Collections.Specialized.NameValueCollection Headers;
         public byte[] Body = new byte[0];
 
         public string this[string name] => Params.Where(p => p.Key == name).Select(p => p.Value).FirstOrDefault();
-        public string Ci(string name) => Params.Where(p => string.Equals(p.Key, name, StringComparison.OrdinalIgnoreCase)).Select(p => p.Value).FirstOrDefault();
 
         public static Req From(HttpListenerRequest r)
         {
             var raw = r.RawUrl;
             int q = raw.IndexOf('?');
-            var req = new Req { Method = r.HttpMethod, Headers = r.Headers, RawQuery = q >= 0 ? raw.Substring(q + 1) : "" };
+            var req = new Req { Method = r.HttpMethod, RawQuery = q >= 0 ? raw.Substring(q + 1) : "" };
             var path = Uri.UnescapeDataString(q >= 0 ? raw.Substring(0, q) : raw).TrimStart('/');
             int slash = path.IndexOf('/');
             req.Host = (slash >= 0 ? path.Substring(0, slash) : path).ToLowerInvariant();
@@ -139,9 +128,6 @@ namespace WebStandIn
                 if (r.HasEntityBody) r.InputStream.CopyTo(ms);
                 req.Body = ms.ToArray();
             }
-            if ((r.Headers["Content-Encoding"] ?? "").Contains("gzip") && req.Body.Length > 0)
-                using (var gz = new GZipStream(new MemoryStream(req.Body), CompressionMode.Decompress))
-                using (var ms = new MemoryStream()) { gz.CopyTo(ms); req.Body = ms.ToArray(); }
             if ((r.ContentType ?? "").StartsWith("application/x-www-form-urlencoded", StringComparison.OrdinalIgnoreCase))
                 req.Params.AddRange(ParseForm(Encoding.UTF8.GetString(req.Body)));
             return req;

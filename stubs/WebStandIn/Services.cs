@@ -45,8 +45,8 @@ namespace WebStandIn
                 case "api.acoustid.org": return AcoustId(q);
                 case "ws.audioscrobbler.com": return Lastfm(q);
                 case "api.discogs.com": return DiscogsApi(q);
-                case "www.bing.com": case "bing.com": return Bing(q);
-                case "www.google.com": case "google.com": return Google(q);
+                case "www.bing.com": return Bing(q);
+                case "www.google.com": return Google(q);
                 case "itunes.apple.com": return ITunes(q);
                 case "coverartarchive.org": return CoverArtArchive(q);
             }
@@ -61,9 +61,6 @@ namespace WebStandIn
         static Resp Licence() => Resp.Xml(403, E("Fault", E("Code", "LicenceRefused"), E("Reason", "The licence service refuses this request.")), "application/xml");
 
         // ---- MusicBrainz WS/2: /ws/2/release/{mbid}?inc=... ----
-        static readonly string[] MbIncs = { "artists", "labels", "recordings", "release-groups", "media", "artist-credits", "discids", "isrcs", "annotation", "aliases",
-            "tags", "ratings", "genres", "url-rels", "artist-rels", "label-rels", "recording-rels", "release-rels", "release-group-rels", "work-rels", "recording-level-rels", "work-level-rels" };
-
         Resp MusicBrainz(Req q)
         {
             const string type = "application/xml; charset=UTF-8";
@@ -73,56 +70,18 @@ namespace WebStandIn
             var id = m.Groups[1].Value.ToLowerInvariant();
             if (!Guid.TryParseExact(id, "D", out _)) return Err(400, "Invalid mbid.");
             var inc = new HashSet<string>((q["inc"] ?? "").Split(new[] { ' ', '+' }, StringSplitOptions.RemoveEmptyEntries));
-            var bad = inc.FirstOrDefault(i => !MbIncs.Contains(i));
-            if (bad != null) return Err(400, bad + " is not a valid inc parameter for the release resource.");
             var r = cat.Releases.FirstOrDefault(x => x.Id == id);
             if (r == null) return Err(404, "Not Found");
-            bool credits = inc.Contains("artist-credits") || inc.Contains("artists");
             var relations = new List<XElement>();
             if (r.Asin != null) relations.Add(MbUrlRel("amazon asin", "4f2e710d-166c-480c-a293-2e2c8d658d87", AmazonProductUrl(r)));
             if (r.DiscogsId != null) relations.Add(MbUrlRel("discogs", "4a78823c-1c53-4176-a5f3-58026c76f2bc", DiscogsPage(r)));
-            if (r.ItunesId != null) relations.Add(MbUrlRel("purchase for download", "98e08c20-8402-4163-8970-53504bb6a1e4", ITunesAlbumUrl(r)));
-            var group = cat.Releases.Where(x => x.ReleaseGroupId == r.ReleaseGroupId).ToList();
             var release = E("release", new XAttribute("id", r.Id),
                 E("title", r.Title),
-                E("status", new XAttribute("id", DerivedId("status:" + r.Status)), r.Status),
-                E("quality", "normal"),
-                inc.Contains("annotation") && r.Annotation != null ? E("annotation", E("text", r.Annotation)) : null,
-                E("text-representation", E("language", "eng"), E("script", "Latn")),
-                credits ? MbArtistCredit(r.Artist) : null,
-                inc.Contains("release-groups") ? E("release-group", new XAttribute("id", r.ReleaseGroupId), new XAttribute("type", r.Type),
-                    E("title", r.Title), E("first-release-date", group.Min(x => x.Date)),
-                    E("primary-type", r.Type == "Compilation" ? "Album" : r.Type),
-                    r.Type == "Compilation" ? E("secondary-type-list", E("secondary-type", "Compilation")) : null,
-                    credits ? MbArtistCredit(r.Artist) : null) : null,
                 r.Date != null ? E("date", r.Date) : null,
                 r.Country != null ? E("country", r.Country) : null,
-                r.Country != null ? E("release-event-list", new XAttribute("count", 1), E("release-event", E("date", r.Date),
-                    E("area", new XAttribute("id", DerivedId("area:" + r.Country)), E("name", Country(r.Country).mb), E("sort-name", Country(r.Country).mb),
-                        E("iso-3166-1-code-list", E("iso-3166-1-code", r.Country))))) : null,
-                r.Barcode != null ? E("barcode", r.Barcode) : null,
                 r.Asin != null ? E("asin", r.Asin) : null,
-                E("cover-art-archive", E("artwork", r.CaaFront != null ? "true" : "false"), E("count", r.CaaFront != null ? 1 : 0),
-                    E("front", r.CaaFront != null ? "true" : "false"), E("back", "false")),
-                inc.Contains("labels") && r.Label != null ? E("label-info-list", new XAttribute("count", 1), E("label-info",
-                    E("catalog-number", r.CatalogNumber), E("label", new XAttribute("id", r.Label.Id), E("name", r.Label.Name), E("sort-name", r.Label.Name)))) : null,
-                inc.Contains("recordings") || inc.Contains("media") ? E("medium-list", new XAttribute("count", 1), E("medium",
-                    E("position", 1), E("format", r.Format),
-                    E("track-list", new XAttribute("count", r.Tracks.Count), new XAttribute("offset", 0),
-                        inc.Contains("recordings") ? r.Tracks.Select(t =>
-                        {
-                            var rec = cat.RecordingOf(t.Recording);
-                            return E("track", new XAttribute("id", t.Id), E("position", t.Position), E("number", t.Position), E("length", rec.Duration * 1000),
-                                E("recording", new XAttribute("id", rec.Id), E("title", rec.Title), E("length", rec.Duration * 1000), credits ? MbArtistCredit(rec.Artist) : null));
-                        }) : null))) : null,
                 inc.Contains("url-rels") && relations.Count > 0 ? E("relation-list", new XAttribute("target-type", "url"), relations) : null);
             return Resp.Xml(200, WithNs(E("metadata", release), MbNs), type);
-        }
-
-        XElement MbArtistCredit(string artistId)
-        {
-            var a = cat.ArtistOf(artistId);
-            return E("artist-credit", E("name-credit", E("artist", new XAttribute("id", a.Id), E("name", a.Name), E("sort-name", a.SortName ?? a.Name))));
         }
 
         static XElement MbUrlRel(string type, string typeId, string url) =>
@@ -138,10 +97,10 @@ namespace WebStandIn
                 if (string.IsNullOrEmpty(q[p])) return Err(2, "missing required parameter \"" + p + "\"");
             if (!cat.AcoustidClients.Contains(q["client"])) return Err(4, "invalid API key");
             if (!int.TryParse(q["duration"], out var duration) || duration <= 0) return Err(8, "invalid duration");
-            var fp = Fp.ParseRaw(q["fingerprint"]) ?? Fp.Decompress(q["fingerprint"]);
+            var fp = Fp.ParseRaw(q["fingerprint"]);
             if (fp == null || fp.Length < 10) return Err(3, "invalid fingerprint");
             var meta = new HashSet<string>((q["meta"] ?? "").Split(new[] { ' ', '+' }, StringSplitOptions.RemoveEmptyEntries));
-            bool artists = meta.Contains("artists"), groups = meta.Contains("releasegroups"), releases = groups || meta.Contains("releases"), tracks = meta.Contains("tracks");
+            bool artists = meta.Contains("artists"), groups = meta.Contains("releasegroups"), tracks = meta.Contains("tracks");
 
             var results = cat.Recordings
                 .Where(r => r.Acoustid != null)
@@ -168,8 +127,7 @@ namespace WebStandIn
                 return E("recording", E("id", rec.Id), E("title", rec.Title), E("duration", rec.Duration), Artists(rec.Artist),
                     groups ? E("releasegroups", on.GroupBy(r => r.ReleaseGroupId).Select(g => E("releasegroup",
                         E("id", g.Key), E("type", g.First().Type), E("title", g.First().Title), Artists(g.First().Artist),
-                        E("releases", g.Select(r => Release(r, rec)))))) :
-                    releases ? E("releases", on.Select(r => Release(r, rec))) : null);
+                        E("releases", g.Select(r => Release(r, rec)))))) : null);
             }
             return Resp.Xml(200, E("response", E("status", "ok"), E("results", results.Select(x => E("result",
                 E("id", x.id), E("score", x.score.ToString("0.######", Inv)), E("recordings", x.recs.Select(Recording)))))), "text/xml; charset=UTF-8");
@@ -191,7 +149,7 @@ namespace WebStandIn
                 {
                     var id = q["fingerprintid"];
                     if (string.IsNullOrEmpty(id)) return Err(400, 6, missing);
-                    var fp = Fp.Decompress(id) ?? Fp.ParseRaw(id);
+                    var fp = Fp.Decompress(id);
                     var hits = cat.Recordings.Where(r => r.Prints.Count > 0)
                         .Select(r => (rec: r, rank: r.Prints.Any(p => p.Compressed == id) ? 1.0 : fp == null ? 0 : r.Prints.Max(p => Fp.Similarity(fp, p.CompressedRaw))))
                         .Where(x => x.rank >= Fp.Threshold).OrderByDescending(x => x.rank);
@@ -218,8 +176,7 @@ namespace WebStandIn
                         E("artist", E("name", a.Name), E("mbid", a.Id), E("url", LfmUrl(a.Name))),
                         album == null ? null : E("album", new XAttribute("position", album.Tracks.First(t => t.Recording == rec.Id).Position),
                             E("artist", cat.ArtistOf(album.Artist).Name), E("title", album.Title), E("mbid", album.Id),
-                            E("url", LfmUrl(cat.ArtistOf(album.Artist).Name, album.Title)), LfmImages(album)),
-                        LfmTags(album)));
+                            E("url", LfmUrl(cat.ArtistOf(album.Artist).Name, album.Title)))));
                 }
                 case "album.getinfo":
                 {
@@ -232,7 +189,7 @@ namespace WebStandIn
                     var d = r.When;
                     return Ok(E("album", E("name", r.Title), E("artist", an), E("id", r.LastfmId), E("mbid", r.Id), E("url", LfmUrl(an, r.Title)),
                         E("releasedate", d == null ? "" : "    " + d.Value.Day + " " + d.Value.ToString("MMM yyyy", Inv) + ", 00:00"),
-                        LfmImages(r), LfmTags(r),
+                        LfmImages(r),
                         E("tracks", r.Tracks.Select(t =>
                         {
                             var rec = cat.RecordingOf(t.Recording);
@@ -253,9 +210,6 @@ namespace WebStandIn
         static IEnumerable<XElement> LfmImages(Release r) =>
             r == null ? Enumerable.Empty<XElement>() : r.ImagesOf("lastfm").Select(i => E("image", new XAttribute("size", i.Size), i.Url));
 
-        static XElement LfmTags(Release r) => r?.Genre == null ? E("toptags") :
-            E("toptags", E("tag", E("name", r.Genre.ToLowerInvariant()), E("url", "https://www.last.fm/tag/" + Uri.EscapeDataString(r.Genre.ToLowerInvariant()))));
-
         static string LfmUrl(string artist, string album = null, string track = null)
         {
             string P(string s) => Uri.EscapeDataString(s).Replace("%20", "+");
@@ -269,34 +223,7 @@ namespace WebStandIn
             if (!m.Success) return Resp.Json(404, new { message = "The requested resource was not found." });
             var r = cat.Releases.FirstOrDefault(x => x.DiscogsId?.ToString(Inv) == m.Groups[1].Value);
             if (r == null) return Resp.Json(404, new { message = "Release not found." });
-            var a = cat.ArtistOf(r.Artist);
-            var images = r.ImagesOf("discogs").Select(i => new { type = i.Type, uri = i.Url, resource_url = i.Url, uri150 = i.Url150, width = i.Width, height = i.Height }).ToList();
-            return Resp.Json(200, new
-            {
-                id = r.DiscogsId,
-                status = "Accepted",
-                year = r.When?.Year,
-                resource_url = "https://api.discogs.com/releases/" + r.DiscogsId,
-                uri = DiscogsPage(r) + "-" + Regex.Replace(a.Name + " " + r.Title, @"[^\p{L}\p{N}]+", "-").Trim('-'),
-                artists = new[] { new { name = a.Name, anv = "", join = "", role = "", tracks = "" } },
-                artists_sort = a.Name,
-                labels = r.Label == null ? new object[0] : new object[] { new { name = r.Label.Name, catno = r.CatalogNumber, entity_type = "1", entity_type_name = "Label" } },
-                formats = new[] { new { name = r.Format == "Digital Media" ? "File" : r.Format, qty = "1", descriptions = new[] { r.Type } } },
-                title = r.Title,
-                country = Country(r.Country).discogs,
-                released = r.Date,
-                released_formatted = r.When?.ToString("d MMM yyyy", Inv),
-                genres = r.Genre == null ? new string[0] : new[] { r.Genre },
-                styles = new string[0],
-                tracklist = r.Tracks.Select(t =>
-                {
-                    var rec = cat.RecordingOf(t.Recording);
-                    return new { position = t.Position.ToString(Inv), type_ = "track", title = rec.Title, duration = (rec.Duration / 60) + ":" + (rec.Duration % 60).ToString("00", Inv) };
-                }),
-                images,
-                thumb = images.FirstOrDefault(i => i.type == "primary")?.uri150 ?? "",
-                data_quality = "Correct",
-            });
+            return Resp.Json(200, new { images = r.ImagesOf("discogs").Select(i => new { type = i.Type, uri = i.Url }) });
         }
 
         // ---- the catalogue's image hosts (Discogs' counts the day's downloads) ----
@@ -343,22 +270,18 @@ namespace WebStandIn
             }
         }
 
-        // ---- Cover Art Archive: /release/{mbid}/front[-250|-500|-1200] ----
+        // ---- Cover Art Archive: /release/{mbid}/front-250 ----
         Resp CoverArtArchive(Req q)
         {
-            var m = Regex.Match(q.Path, @"^/release/([^/]+)/front(?:-(250|500|1200))?(?:\.jpg)?$");
+            var m = Regex.Match(q.Path, @"^/release/([^/]+)/front-250$");
             if (!m.Success) return NotFound(q);
             var id = m.Groups[1].Value.ToLowerInvariant();
             if (!Guid.TryParseExact(id, "D", out _)) return Resp.Text(400, "invalid MBID specified");
             var r = cat.Releases.FirstOrDefault(x => x.Id == id);
             if (r?.CaaFront == null) return Resp.Text(404, "No cover art found for release " + id);
             int w = r.CaaFront[0], h = r.CaaFront[1];
-            if (m.Groups[2].Success)
-            {
-                double f = Math.Min(1.0, double.Parse(m.Groups[2].Value, Inv) / Math.Max(w, h));
-                w = (int)Math.Round(w * f); h = (int)Math.Round(h * f);
-            }
-            return Jpeg(w, h, r.Colour);
+            double f = Math.Min(1.0, 250.0 / Math.Max(w, h));
+            return Jpeg((int)Math.Round(w * f), (int)Math.Round(h * f), r.Colour);
         }
 
         // ---- Amazon Product Advertising API: /onca/xml (ItemLookup, signature version 2) ----
@@ -384,34 +307,16 @@ namespace WebStandIn
 
             var asin = q["ItemId"];
             var groups = (q["ResponseGroup"] ?? "Small").Split(',').Select(s => s.Trim()).Where(s => s != "").ToList();
-            var errors = new List<XElement>();
-            XElement Error(string code, string message) => E("Error", E("Code", code), E("Message", message));
-            if (string.IsNullOrEmpty(q["AssociateTag"])) errors.Add(Error("AWS.MissingParameters", "Your request is missing required parameters. Required parameters include AssociateTag."));
-            var r = string.IsNullOrEmpty(asin) ? null : cat.Releases.FirstOrDefault(x => x.Asin == asin);
-            if (string.IsNullOrEmpty(asin)) errors.Add(Error("AWS.MissingParameters", "Your request is missing required parameters. Required parameters include ItemId."));
-            else if (r == null) errors.Add(Error("AWS.InvalidParameterValue", asin + " is not a valid value for ItemId. Please change this value and retry your request."));
-
-            var request = E("Request", E("IsValid", "True"),
-                E("ItemLookupRequest", E("IdType", q["IdType"] ?? "ASIN"), E("ItemId", asin), groups.Select(g => E("ResponseGroup", g)), E("VariationPage", "All")),
-                errors.Count > 0 ? E("Errors", errors) : null);
+            // A missing AssociateTag or an unknown ItemId is an error of the request: no Item then.
+            var r = string.IsNullOrEmpty(asin) || string.IsNullOrEmpty(q["AssociateTag"]) ? null : cat.Releases.FirstOrDefault(x => x.Asin == asin);
             XElement item = null;
-            if (errors.Count == 0)
+            if (r != null)
             {
-                bool images = groups.Intersect(new[] { "Images", "Medium", "Large" }).Any(), attributes = groups.Intersect(new[] { "Small", "Medium", "Large", "ItemAttributes" }).Any();
-                XElement Picture(string name, string size) { var i = r.Image("amazon", size); return i == null ? null : E(name, E("URL", i.Url), E("Height", new XAttribute("Units", "pixels"), i.Height), E("Width", new XAttribute("Units", "pixels"), i.Width)); }
-                var tld = Regex.Match(q.Host, @"amazon(?:aws)?\.(.+)$") is var t && t.Success ? t.Groups[1].Value : "com";
-                item = E("Item", E("ASIN", asin),
-                    E("DetailPageURL", "http://www.amazon." + tld + "/dp/" + asin + "?tag=" + Uri.EscapeDataString(q["AssociateTag"]) + "&linkCode=xm2&creativeASIN=" + asin),
-                    images ? new[] { Picture("SmallImage", "small"), Picture("MediumImage", "medium"), Picture("LargeImage", "large"),
-                        E("ImageSets", E("ImageSet", new XAttribute("Category", "primary"), Picture("SmallImage", "small"), Picture("MediumImage", "medium"), Picture("LargeImage", "large"))) } : null,
-                    attributes ? E("ItemAttributes", E("Artist", cat.ArtistOf(r.Artist).Name), E("Binding", r.Format == "CD" ? "Audio CD" : "MP3 Download"),
-                        E("Label", r.Label?.Name), E("Manufacturer", r.Label?.Name), E("ProductGroup", "Music"), E("ReleaseDate", r.Date), E("Title", r.Title)) : null);
+                bool images = groups.Intersect(new[] { "Images", "Medium", "Large" }).Any();
+                XElement Picture(string name, string size) { var i = r.Image("amazon", size); return i == null ? null : E(name, E("URL", i.Url)); }
+                item = E("Item", images ? new[] { Picture("SmallImage", "small"), Picture("MediumImage", "medium"), Picture("LargeImage", "large") } : null);
             }
-            return Resp.Xml(200, WithNs(E("ItemLookupResponse",
-                E("OperationRequest", E("RequestId", Guid.NewGuid()),
-                    E("Arguments", q.Params.Select(p => E("Argument", new XAttribute("Name", p.Key), new XAttribute("Value", p.Value)))),
-                    E("RequestProcessingTime", "0.0100000000000000")),
-                E("Items", request, item)), AwsNs), type);
+            return Resp.Xml(200, WithNs(E("ItemLookupResponse", E("Items", E("Request", E("IsValid", "True")), item)), AwsNs), type);
         }
 
         /// <summary>Signature version 2: Base64(HMAC-SHA256(secret, METHOD \n host \n path \n canonical query)),
@@ -463,24 +368,16 @@ namespace WebStandIn
 
         Resp Bing(Req q)
         {
-            if (q.Path.TrimEnd('/') != "/images" && q.Path != "/images/search") return NotFound(q);
+            if (q.Path.TrimEnd('/') != "/images") return NotFound(q);
             var query = q["q"] ?? "";
             var sb = new StringBuilder();
             sb.Append("<!DOCTYPE html><html lang=\"en\"><head><meta charset=\"utf-8\"><title>").Append(H(query)).Append(" - Bing images</title></head><body>\n");
             sb.Append("<div id=\"b_content\"><div class=\"dg_b\" id=\"mmComponent_images_1\"><ul class=\"dgControl_list\">\n");
             var hits = Search(query);
-            for (int i = 0; i < hits.Count; i++)
+            foreach (var r in hits)
             {
-                var r = hits[i]; var img = r.Largest; var thumb = r.Smallest; var page = PageOf(r);
-                var title = cat.ArtistOf(r.Artist).Name + " - " + r.Title;
-                var m = JsonConvert.SerializeObject(new { cid = DerivedId(img.Url).Substring(0, 8), purl = page, murl = img.Url, turl = thumb.Url, t = title, mid = DerivedId("mid:" + img.Url).ToUpperInvariant() });
-                sb.Append("<li data-idx=\"").Append(i + 1).Append("\"><div class=\"iuscp isv\"><div class=\"imgpt\">")
-                  .Append("<a class=\"iusc\" style=\"height:180px;width:180px\" m=\"").Append(H(m)).Append("\" href=\"")
-                  .Append(H("/images/search?view=detailV2&q=" + Uri.EscapeDataString(query) + "&id=" + DerivedId("mid:" + img.Url).ToUpperInvariant() + "&FORM=IRPRST")).Append("\">")
-                  .Append("<div class=\"img_cont hoff\"><img class=\"mimg\" src=\"").Append(H(thumb.Url)).Append("\" alt=\"").Append(H("Image result for " + query)).Append("\" height=\"180\" width=\"180\"></div></a>")
-                  .Append("<div class=\"img_info hon\"><span class=\"nowrap\">").Append(img.Width).Append(" x ").Append(img.Height).Append(" px · jpeg</span>")
-                  .Append("<div class=\"lnkw\"><a href=\"").Append(H(page)).Append("\">").Append(H(new Uri(page).Host)).Append("</a></div></div></div>")
-                  .Append("<div class=\"infopt\"><a class=\"inflnk\" href=\"").Append(H(page)).Append("\">").Append(H(title)).Append("</a></div></div></li>\n");
+                var m = JsonConvert.SerializeObject(new { purl = PageOf(r), murl = r.Largest.Url });
+                sb.Append("<li><a class=\"iusc\" m=\"").Append(H(m)).Append("\"></a></li>\n");
             }
             sb.Append("</ul></div>");
             if (hits.Count == 0) sb.Append("<div id=\"b_no\"><h1>There are no results for <strong>").Append(H(query)).Append("</strong></h1></div>");
@@ -490,7 +387,7 @@ namespace WebStandIn
 
         Resp Google(Req q)
         {
-            if (q.Path != "/m/search" && q.Path != "/search") return NotFound(q);
+            if (q.Path != "/m/search") return NotFound(q);
             var query = q["q"] ?? "";
             int num = int.TryParse(q["num"], out var n) && n > 0 ? n : 10;
             var sb = new StringBuilder();
@@ -499,11 +396,8 @@ namespace WebStandIn
             // (WrkGoogleSearchImage.ParseHtml) splits the URL-decoded link on '&' and '?'.
             foreach (var r in Search(query).Take(num))
             {
-                var img = r.Largest; var page = PageOf(r);
-                sb.Append("<div class=\"image\"><div class=\"caption\">").Append(H(cat.ArtistOf(r.Artist).Name + " - " + r.Title)).Append(" · ")
-                  .Append(img.Width).Append(" × ").Append(img.Height).Append(" - ").Append(H(new Uri(page).Host)).Append("</div>")
-                  .Append("<a href=\"/imgres?imgurl=").Append(Uri.EscapeDataString(img.Url)).Append("&imgrefurl=").Append(Uri.EscapeDataString(page))
-                  .Append("&h=").Append(img.Height).Append("&w=").Append(img.Width).Append("\">Save</a></div>\n");
+                sb.Append("<div class=\"image\"><a href=\"/imgres?imgurl=").Append(Uri.EscapeDataString(r.Largest.Url)).Append("&imgrefurl=").Append(Uri.EscapeDataString(PageOf(r)))
+                  .Append("\">Save</a></div>\n");
             }
             sb.Append("</div></body></html>\n");
             return Resp.Text(200, sb.ToString(), "text/html; charset=UTF-8");
@@ -514,33 +408,9 @@ namespace WebStandIn
             if (q.Path.TrimEnd('/') != "/search") return NotFound(q);
             int limit = int.TryParse(q["limit"], out var l) ? Math.Max(1, Math.Min(200, l)) : 50;
             bool albums = (q["entity"] ?? "album") == "album" && (q["media"] ?? "all") is var media && (media == "music" || media == "all");
-            var results = (albums ? Search(q["term"]) : new List<Release>()).Where(r => r.ItunesId != null).Take(limit).Select(r =>
-            {
-                var a = cat.ArtistOf(r.Artist);
-                var suffix = r.Type == "Single" ? " - Single" : r.Type == "EP" ? " - EP" : "";
-                return new
-                {
-                    wrapperType = "collection",
-                    collectionType = r.Type == "Compilation" ? "Compilation" : "Album",
-                    artistId = a.ItunesId,
-                    collectionId = r.ItunesId,
-                    artistName = a.Name,
-                    collectionName = r.Title + suffix,
-                    collectionCensoredName = r.Title + suffix,
-                    artistViewUrl = a.ItunesId == null ? null : "https://music.apple.com/us/artist/" + Slug(a.Name) + "/" + a.ItunesId + "?uo=4",
-                    collectionViewUrl = ITunesAlbumUrl(r) + "?uo=4",
-                    artworkUrl60 = r.Image("itunes", "60")?.Url,
-                    artworkUrl100 = r.Image("itunes", "100")?.Url,
-                    collectionExplicitness = "notExplicit",
-                    trackCount = r.Tracks.Count,
-                    copyright = "℗ " + r.When?.Year + " " + (r.Label?.Name ?? a.Name),
-                    country = "USA",
-                    currency = "USD",
-                    releaseDate = r.When?.ToString("yyyy-MM-dd'T'07:00:00'Z'", Inv),
-                    primaryGenreName = r.Genre,
-                };
-            }).ToList();
-            return Resp.Json(200, new { resultCount = results.Count, results }, "text/javascript; charset=utf-8");
+            var results = (albums ? Search(q["term"]) : new List<Release>()).Where(r => r.ItunesId != null).Take(limit)
+                .Select(r => new { artworkUrl100 = r.Image("itunes", "100")?.Url });
+            return Resp.Json(200, new { results }, "text/javascript; charset=utf-8");
         }
 
         // ---- helpers ----
@@ -553,25 +423,11 @@ namespace WebStandIn
         }
 
         static bool Same(string a, string b) => string.Equals(a?.Trim(), b?.Trim(), StringComparison.OrdinalIgnoreCase);
-        static string Slug(string s) => Regex.Replace(s.ToLowerInvariant(), @"[^\p{L}\p{N}]+", "-").Trim('-');
 
-        /// <summary>A stable made-up UUID for things the catalogue does not list (URL entities, areas).</summary>
+        /// <summary>A stable made-up UUID for things the catalogue does not list (URL entities).</summary>
         static string DerivedId(string s) => new Guid(MD5.Create().ComputeHash(Encoding.UTF8.GetBytes(s))).ToString();
 
         static string DiscogsPage(Release r) => "https://www.discogs.com/release/" + r.DiscogsId;
         static string AmazonProductUrl(Release r) => "http://www.amazon." + (r.Country == "DE" ? "de" : r.Country == "GB" ? "co.uk" : "com") + "/gp/product/" + r.Asin;
-        static string ITunesAlbumUrl(Release r) => "https://music.apple.com/us/album/" + Slug(r.Title) + "/" + r.ItunesId;
-
-        static (string mb, string discogs) Country(string code)
-        {
-            switch (code)
-            {
-                case "DE": return ("Germany", "Germany");
-                case "US": return ("United States", "US");
-                case "GB": return ("United Kingdom", "UK");
-                case "XW": return ("[Worldwide]", "Worldwide");
-                default: return (code, code);
-            }
-        }
     }
 }
