@@ -91,7 +91,7 @@ namespace WebStandIn
 
     class Release
     {
-        public string Id, ReleaseGroupId, Title, Artist, Type, Date, Country, Format, Asin, LastfmId;
+        public string Id, ReleaseGroupId, Title, Artist, Type, Date, Country, Asin, LastfmId;
         public long? DiscogsId, ItunesId;
         public int[] CaaFront;
         public List<Track> Tracks = new List<Track>();

@@ -73,19 +73,17 @@ namespace WebStandIn
             var r = cat.Releases.FirstOrDefault(x => x.Id == id);
             if (r == null) return Err(404, "Not Found");
             var relations = new List<XElement>();
-            if (r.Asin != null) relations.Add(MbUrlRel("amazon asin", "4f2e710d-166c-480c-a293-2e2c8d658d87", AmazonProductUrl(r)));
-            if (r.DiscogsId != null) relations.Add(MbUrlRel("discogs", "4a78823c-1c53-4176-a5f3-58026c76f2bc", DiscogsPage(r)));
+            if (r.Asin != null) relations.Add(MbUrlRel("amazon asin", AmazonProductUrl(r)));
+            if (r.DiscogsId != null) relations.Add(MbUrlRel("discogs", DiscogsPage(r)));
             var release = E("release", new XAttribute("id", r.Id),
                 E("title", r.Title),
-                r.Date != null ? E("date", r.Date) : null,
-                r.Country != null ? E("country", r.Country) : null,
                 r.Asin != null ? E("asin", r.Asin) : null,
                 inc.Contains("url-rels") && relations.Count > 0 ? E("relation-list", new XAttribute("target-type", "url"), relations) : null);
             return Resp.Xml(200, WithNs(E("metadata", release), MbNs), type);
         }
 
-        static XElement MbUrlRel(string type, string typeId, string url) =>
-            E("relation", new XAttribute("type", type), new XAttribute("type-id", typeId), E("target", new XAttribute("id", DerivedId(url)), url), E("direction", "forward"));
+        static XElement MbUrlRel(string type, string url) =>
+            E("relation", new XAttribute("type", type), E("target", url));
 
         // ---- AcoustID: /v2/lookup ----
         Resp AcoustId(Req q)
@@ -115,18 +113,17 @@ namespace WebStandIn
             {
                 var d = r.When;
                 return E("release", E("id", r.Id), E("title", r.Title), E("country", r.Country),
-                    d != null ? E("date", E("year", d.Value.Year), E("month", d.Value.Month), E("day", d.Value.Day)) : null,
-                    E("track_count", r.Tracks.Count), E("medium_count", 1), Artists(r.Artist),
-                    tracks ? E("mediums", E("medium", E("position", 1), E("format", r.Format), E("track_count", r.Tracks.Count),
+                    d != null ? E("date", E("year", d.Value.Year), E("month", d.Value.Month), E("day", d.Value.Day)) : null, Artists(r.Artist),
+                    tracks ? E("mediums", E("medium", E("position", 1), E("track_count", r.Tracks.Count),
                         E("tracks", r.Tracks.Where(t => t.Recording == rec.Id).Select(t =>
                             E("track", E("position", t.Position), E("title", rec.Title), E("id", t.Id), Artists(rec.Artist)))))) : null);
             }
             XElement Recording(Recording rec)
             {
                 var on = cat.ReleasesWith(rec).ToList();
-                return E("recording", E("id", rec.Id), E("title", rec.Title), E("duration", rec.Duration), Artists(rec.Artist),
+                return E("recording", E("id", rec.Id), E("title", rec.Title),
                     groups ? E("releasegroups", on.GroupBy(r => r.ReleaseGroupId).Select(g => E("releasegroup",
-                        E("id", g.Key), E("type", g.First().Type), E("title", g.First().Title), Artists(g.First().Artist),
+                        E("id", g.Key), E("type", g.First().Type), E("title", g.First().Title),
                         E("releases", g.Select(r => Release(r, rec)))))) : null);
             }
             return Resp.Xml(200, E("response", E("status", "ok"), E("results", results.Select(x => E("result",
@@ -169,11 +166,8 @@ namespace WebStandIn
                     var rec = cat.Recordings.FirstOrDefault(r => r.LastfmId != null && (!string.IsNullOrEmpty(mbid)
                         ? r.Id == mbid.ToLowerInvariant() : Same(r.Title, track) && Same(cat.ArtistOf(r.Artist).Name, artist)));
                     if (rec == null) return Err(404, 6, "Track not found");
-                    var a = cat.ArtistOf(rec.Artist);
                     var album = LfmAlbumOf(rec);
-                    return Ok(E("track", E("id", rec.LastfmId), E("name", rec.Title), E("mbid", rec.Id), E("url", LfmUrl(a.Name, null, rec.Title)),
-                        E("duration", rec.Duration * 1000), E("streamable", new XAttribute("fulltrack", 0), 0),
-                        E("artist", E("name", a.Name), E("mbid", a.Id), E("url", LfmUrl(a.Name))),
+                    return Ok(E("track",
                         album == null ? null : E("album", new XAttribute("position", album.Tracks.First(t => t.Recording == rec.Id).Position),
                             E("artist", cat.ArtistOf(album.Artist).Name), E("title", album.Title), E("mbid", album.Id),
                             E("url", LfmUrl(cat.ArtistOf(album.Artist).Name, album.Title)))));
@@ -185,11 +179,9 @@ namespace WebStandIn
                     var r = cat.Releases.FirstOrDefault(x => x.LastfmId != null && (!string.IsNullOrEmpty(mbid)
                         ? x.Id == mbid.ToLowerInvariant() : Same(x.Title, title) && Same(cat.ArtistOf(x.Artist).Name, artist)));
                     if (r == null) return Err(404, 6, "Album not found");
-                    var an = cat.ArtistOf(r.Artist).Name;
                     var d = r.When;
-                    return Ok(E("album", E("name", r.Title), E("artist", an), E("id", r.LastfmId), E("mbid", r.Id), E("url", LfmUrl(an, r.Title)),
+                    return Ok(E("album", E("id", r.LastfmId),
                         E("releasedate", d == null ? "" : "    " + d.Value.Day + " " + d.Value.ToString("MMM yyyy", Inv) + ", 00:00"),
-                        LfmImages(r),
                         E("tracks", r.Tracks.Select(t =>
                         {
                             var rec = cat.RecordingOf(t.Recording);
@@ -369,37 +361,30 @@ namespace WebStandIn
         Resp Bing(Req q)
         {
             if (q.Path.TrimEnd('/') != "/images") return NotFound(q);
-            var query = q["q"] ?? "";
+            // Only the result links: the worker's parser (WrkBingSearchImage.ParseHtml) reads the
+            // a.iusc elements wherever they are, and nothing else of the page.
             var sb = new StringBuilder();
-            sb.Append("<!DOCTYPE html><html lang=\"en\"><head><meta charset=\"utf-8\"><title>").Append(H(query)).Append(" - Bing images</title></head><body>\n");
-            sb.Append("<div id=\"b_content\"><div class=\"dg_b\" id=\"mmComponent_images_1\"><ul class=\"dgControl_list\">\n");
-            var hits = Search(query);
-            foreach (var r in hits)
+            foreach (var r in Search(q["q"]))
             {
                 var m = JsonConvert.SerializeObject(new { purl = PageOf(r), murl = r.Largest.Url });
-                sb.Append("<li><a class=\"iusc\" m=\"").Append(H(m)).Append("\"></a></li>\n");
+                sb.Append("<a class=\"iusc\" m=\"").Append(H(m)).Append("\"></a>\n");
             }
-            sb.Append("</ul></div>");
-            if (hits.Count == 0) sb.Append("<div id=\"b_no\"><h1>There are no results for <strong>").Append(H(query)).Append("</strong></h1></div>");
-            sb.Append("</div></body></html>\n");
             return Resp.Text(200, sb.ToString(), "text/html; charset=utf-8");
         }
 
         Resp Google(Req q)
         {
             if (q.Path != "/m/search") return NotFound(q);
-            var query = q["q"] ?? "";
             int num = int.TryParse(q["num"], out var n) && n > 0 ? n : 10;
             var sb = new StringBuilder();
-            sb.Append("<!DOCTYPE html><html><head><meta charset=\"utf-8\"><title>").Append(H(query)).Append(" - Google Search</title></head><body><div id=\"ires\">\n");
-            // The hits' links carry a bare '&' between their parameters, as the worker's parser
-            // (WrkGoogleSearchImage.ParseHtml) splits the URL-decoded link on '&' and '?'.
-            foreach (var r in Search(query).Take(num))
+            // Only the hits' "Save" links, which the worker's parser (WrkGoogleSearchImage.ParseHtml)
+            // finds by their text. They carry a bare '&' between their parameters, as the parser
+            // splits the URL-decoded link on '&' and '?'.
+            foreach (var r in Search(q["q"]).Take(num))
             {
-                sb.Append("<div class=\"image\"><a href=\"/imgres?imgurl=").Append(Uri.EscapeDataString(r.Largest.Url)).Append("&imgrefurl=").Append(Uri.EscapeDataString(PageOf(r)))
-                  .Append("\">Save</a></div>\n");
+                sb.Append("<a href=\"/imgres?imgurl=").Append(Uri.EscapeDataString(r.Largest.Url)).Append("&imgrefurl=").Append(Uri.EscapeDataString(PageOf(r)))
+                  .Append("\">Save</a>\n");
             }
-            sb.Append("</div></body></html>\n");
             return Resp.Text(200, sb.ToString(), "text/html; charset=UTF-8");
         }
 
@@ -423,9 +408,6 @@ namespace WebStandIn
         }
 
         static bool Same(string a, string b) => string.Equals(a?.Trim(), b?.Trim(), StringComparison.OrdinalIgnoreCase);
-
-        /// <summary>A stable made-up UUID for things the catalogue does not list (URL entities).</summary>
-        static string DerivedId(string s) => new Guid(MD5.Create().ComputeHash(Encoding.UTF8.GetBytes(s))).ToString();
 
         static string DiscogsPage(Release r) => "https://www.discogs.com/release/" + r.DiscogsId;
         static string AmazonProductUrl(Release r) => "http://www.amazon." + (r.Country == "DE" ? "de" : r.Country == "GB" ? "co.uk" : "com") + "/gp/product/" + r.Asin;
