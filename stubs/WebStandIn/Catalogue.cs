@@ -79,7 +79,7 @@ namespace WebStandIn
 
     class AmazonKeys { public string AccessKeyId, SecretKey; public int TimestampToleranceMinutes = 15; }
     class Artist { public string Id, Name; }
-    class Track { public int Position; public string Id, Recording; }
+    class Track { public int Position; public string Recording; }
 
     class Recording
     {

@@ -75,10 +75,10 @@ namespace WebStandIn
             var relations = new List<XElement>();
             if (r.Asin != null) relations.Add(MbUrlRel("amazon asin", AmazonProductUrl(r)));
             if (r.DiscogsId != null) relations.Add(MbUrlRel("discogs", DiscogsPage(r)));
-            var release = E("release", new XAttribute("id", r.Id),
+            var release = E("release",
                 E("title", r.Title),
                 r.Asin != null ? E("asin", r.Asin) : null,
-                inc.Contains("url-rels") && relations.Count > 0 ? E("relation-list", new XAttribute("target-type", "url"), relations) : null);
+                inc.Contains("url-rels") && relations.Count > 0 ? E("relation-list", relations) : null);
             return Resp.Xml(200, WithNs(E("metadata", release), MbNs), type);
         }
 
@@ -89,14 +89,14 @@ namespace WebStandIn
         Resp AcoustId(Req q)
         {
             if (q.Path.TrimEnd('/') != "/v2/lookup") return NotFound(q);
-            Resp Err(int code, string message) =>
-                Resp.Xml(400, E("response", E("status", "error"), E("error", E("code", code), E("message", message))), "text/xml; charset=UTF-8");
+            Resp Err(string message) =>
+                Resp.Xml(400, E("response", E("status", "error"), E("error", E("message", message))), "text/xml; charset=UTF-8");
             foreach (var p in new[] { "client", "duration", "fingerprint" })
-                if (string.IsNullOrEmpty(q[p])) return Err(2, "missing required parameter \"" + p + "\"");
-            if (!cat.AcoustidClients.Contains(q["client"])) return Err(4, "invalid API key");
-            if (!int.TryParse(q["duration"], out var duration) || duration <= 0) return Err(8, "invalid duration");
+                if (string.IsNullOrEmpty(q[p])) return Err("missing required parameter \"" + p + "\"");
+            if (!cat.AcoustidClients.Contains(q["client"])) return Err("invalid API key");
+            if (!int.TryParse(q["duration"], out var duration) || duration <= 0) return Err("invalid duration");
             var fp = Fp.ParseRaw(q["fingerprint"]);
-            if (fp == null || fp.Length < 10) return Err(3, "invalid fingerprint");
+            if (fp == null || fp.Length < 10) return Err("invalid fingerprint");
             var meta = new HashSet<string>((q["meta"] ?? "").Split(new[] { ' ', '+' }, StringSplitOptions.RemoveEmptyEntries));
             bool artists = meta.Contains("artists"), groups = meta.Contains("releasegroups"), tracks = meta.Contains("tracks");
 
@@ -108,22 +108,22 @@ namespace WebStandIn
                 .Select(g => (id: g.Key, score: g.Max(x => x.score), recs: g.Select(x => x.rec).ToList()))
                 .OrderByDescending(x => x.score);
 
-            XElement Artists(string id) => artists ? E("artists", E("artist", E("id", cat.ArtistOf(id).Id), E("name", cat.ArtistOf(id).Name))) : null;
+            XElement Artists(string id) => artists ? E("artists", E("artist", E("name", cat.ArtistOf(id).Name))) : null;
             XElement Release(Release r, Recording rec)
             {
                 var d = r.When;
                 return E("release", E("id", r.Id), E("title", r.Title), E("country", r.Country),
                     d != null ? E("date", E("year", d.Value.Year), E("month", d.Value.Month), E("day", d.Value.Day)) : null, Artists(r.Artist),
-                    tracks ? E("mediums", E("medium", E("position", 1), E("track_count", r.Tracks.Count),
+                    tracks ? E("mediums", E("medium", E("track_count", r.Tracks.Count),
                         E("tracks", r.Tracks.Where(t => t.Recording == rec.Id).Select(t =>
-                            E("track", E("position", t.Position), E("title", rec.Title), E("id", t.Id), Artists(rec.Artist)))))) : null);
+                            E("track", E("position", t.Position), E("title", rec.Title), Artists(rec.Artist)))))) : null);
             }
             XElement Recording(Recording rec)
             {
                 var on = cat.ReleasesWith(rec).ToList();
-                return E("recording", E("id", rec.Id), E("title", rec.Title),
+                return E("recording", E("title", rec.Title),
                     groups ? E("releasegroups", on.GroupBy(r => r.ReleaseGroupId).Select(g => E("releasegroup",
-                        E("id", g.Key), E("type", g.First().Type), E("title", g.First().Title),
+                        E("type", g.First().Type), E("title", g.First().Title),
                         E("releases", g.Select(r => Release(r, rec)))))) : null);
             }
             return Resp.Xml(200, E("response", E("status", "ok"), E("results", results.Select(x => E("result",
@@ -155,8 +155,7 @@ namespace WebStandIn
                         var a = cat.ArtistOf(h.rec.Artist);
                         return E("track", new XAttribute("rank", Math.Round(h.rank, 2).ToString("0.0#", Inv)),
                             E("name", h.rec.Title), E("duration", h.rec.Duration), E("mbid", h.rec.Id), E("url", LfmUrl(a.Name, null, h.rec.Title)),
-                            E("streamable", new XAttribute("fulltrack", 0), 0),
-                            E("artist", E("name", a.Name), E("mbid", a.Id), E("url", LfmUrl(a.Name))), LfmImages(LfmAlbumOf(h.rec)));
+                            E("artist", E("name", a.Name)), LfmImages(LfmAlbumOf(h.rec)));
                     })));
                 }
                 case "track.getinfo":
@@ -169,8 +168,7 @@ namespace WebStandIn
                     var album = LfmAlbumOf(rec);
                     return Ok(E("track",
                         album == null ? null : E("album", new XAttribute("position", album.Tracks.First(t => t.Recording == rec.Id).Position),
-                            E("artist", cat.ArtistOf(album.Artist).Name), E("title", album.Title), E("mbid", album.Id),
-                            E("url", LfmUrl(cat.ArtistOf(album.Artist).Name, album.Title)))));
+                            E("artist", cat.ArtistOf(album.Artist).Name), E("title", album.Title), E("mbid", album.Id))));
                 }
                 case "album.getinfo":
                 {
@@ -187,8 +185,7 @@ namespace WebStandIn
                             var rec = cat.RecordingOf(t.Recording);
                             var ta = cat.ArtistOf(rec.Artist);
                             return E("track", new XAttribute("rank", t.Position), E("name", rec.Title), E("duration", rec.Duration), E("mbid", rec.Id),
-                                E("url", LfmUrl(ta.Name, null, rec.Title)), E("streamable", new XAttribute("fulltrack", 0), 0),
-                                E("artist", E("name", ta.Name), E("mbid", ta.Id), E("url", LfmUrl(ta.Name))));
+                                E("url", LfmUrl(ta.Name, null, rec.Title)), E("artist", E("name", ta.Name)));
                         }))));
                 }
                 default:
