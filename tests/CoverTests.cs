@@ -110,6 +110,9 @@ namespace ALDATO.Tests
 			IMediaItem item = Item(out Job job), again = Item(out Job jobAgain);
 			job.Options.MaxPictureSize = 300;
 
+			// Error pages are not cached: the next run asks again.
+			StandIns.ErrorPages(() => worker.Process(job, item));
+			Assert.Empty(Pictures(item, InfoSource.Amazon));
 			worker.Process(job, item);
 
 			var pictures = Pictures(item, InfoSource.Amazon);
@@ -197,9 +200,12 @@ namespace ALDATO.Tests
 		[Fact]
 		public void DiscogsWebApiTakesPrimaryImageOfBestHint()
 		{
-			var engine = new TestProcessWorker();
+			var engine = new TestProcessWorker(withCache: true);
 			IMediaItem item = Item(out Job job);
 
+			// Error pages are not cached: the next run asks again.
+			StandIns.ErrorPages(() => engine.Worker<WrkDiscogsImageFromWebApi>().Process(job, item));
+			Assert.Empty(Pictures(item, InfoSource.DiscogsArtistSite));
 			engine.Worker<WrkDiscogsImageFromWebApi>().Process(job, item);
 
 			var picture = Pictures(item, InfoSource.DiscogsArtistSite).Single();

@@ -117,7 +117,7 @@ namespace ALDATO.Tests
 					Assert.Equal(TagTypes.Id3v2 | TagTypes.Id3v1, file.TagTypes);
 					Assert.Equal("Tide", file.GetTag(TagTypes.Id3v1).Title);
 					Assert.Equal(TagLib.PictureType.Other, written.Type);
-					Assert.Equal("image/jpg", written.MimeType);
+					Assert.Equal("image/jpeg", written.MimeType);
 					var ids = ((TagLib.Id3v2.Tag)file.GetTag(TagTypes.Id3v2)).GetFrames().Select(f => f.FrameId.ToString()).ToList();
 					Assert.Equal(ids.OrderBy(id => id, StringComparer.Ordinal), ids);
 				}

@@ -117,10 +117,16 @@ namespace ALDATO.Tests
 			}
 			Assert.Contains(fpcalc, item.GetDataIntfs<IError>().Single().Message);
 
-			// Audio that the catalogue does not hold gives no proposals.
+			// Audio that the catalogue does not hold gives no proposals, and its answer is not kept.
 			job = TestProcessWorker.JobOf("unknown-glass-bells.mp3");
-			Assert.Equal(ProceedingResult.Ready, worker.Process(job, Item(job)));
+			Assert.Equal(ProceedingResult.MissingData, worker.Process(job, Item(job)));
 			Assert.Empty(Proposals(Item(job), InfoSource.AcousticId));
+			Assert.Empty(Item(job).GetDataIntfs<IError>());
+			Assert.Null(Item(job).LoadPrivateData(PrivateFrameIdents.AcoustIDResponse));
+
+			// An error page gives no answer: the item is to be tried again.
+			job = TestProcessWorker.JobOf("morning-tide.mp3");
+			StandIns.ErrorPages(() => Assert.Equal(ProceedingResult.ErrorRetry, worker.Process(job, Item(job))));
 			Assert.Empty(Item(job).GetDataIntfs<IError>());
 
 			Assert.Equal(ProceedingResult.MissingData, worker.Process(job, new NoFile()));
@@ -189,7 +195,8 @@ namespace ALDATO.Tests
 		[Fact]
 		public void LastfmProposesTrack()
 		{
-			var worker = new TestProcessWorker(withCache: true).Worker<WrkLastfm>();
+			var engine = new TestProcessWorker(withCache: true);
+			var worker = engine.Worker<WrkLastfm>();
 			Job job = TestProcessWorker.JobOf("morning-tide.wav");
 			IMediaItem item = Item(job);
 
@@ -219,8 +226,16 @@ namespace ALDATO.Tests
 			// Only WAV files are fingerprinted; a track the service does not know gives no proposal.
 			Assert.Equal(ProceedingResult.PreviousFullFailure, worker.Process(job, Item(TestProcessWorker.JobOf("morning-tide.mp3"))));
 			job = TestProcessWorker.JobOf("unknown-glass-bells.wav");
-			Assert.Equal(ProceedingResult.CurrentFullSuccess, worker.Process(job, Item(job)));
+			Assert.Equal(ProceedingResult.PreviousFullFailure, worker.Process(job, Item(job)));
 			Assert.Empty(Proposals(Item(job), InfoSource.Lastfm));
+
+			// A refused lookup is rescheduled and not cached: the next run asks again.
+			job = TestProcessWorker.JobOf("paper-moon.wav");
+			engine.SecureKeys[SecureKeyTag.LastfmKeyTag] = "WRONG_KEY";
+			Assert.Equal(ProceedingResult.CurrentRescheduleJobWithTimeout, worker.Process(job, Item(job)));
+			engine.SecureKeys[SecureKeyTag.LastfmKeyTag] = "STANDIN_LASTFM_KEY";
+			Assert.Equal(ProceedingResult.CurrentFullSuccess, worker.Process(job, Item(job)));
+			Assert.Single(Proposals(Item(job), InfoSource.Lastfm));
 		}
 
 		/// <summary>
@@ -267,6 +282,7 @@ namespace ALDATO.Tests
 			}
 			Assert.Equal("1000101", item.GetUIDIntfs(WellKnownUIDs.DiscogsRelease).Single().Value);
 			string answer;
+			Assert.False(engine.Cache.GetString(WrkMBRelease.CacheType_DataLookup, UnknownRelease, out answer));
 			Assert.True(engine.Cache.GetString(WrkMBRelease.CacheType_DataLookup, HarbourDE, out answer));
 			Assert.Contains("B00HARBR01", answer);
 

@@ -338,7 +338,7 @@ namespace ALDATO.EcoSystem
 							// The picture is always written as a JPEG ID3v2 picture frame of type
 							// Other, whatever the proposal's original type.
 							frame.TextEncoding = StringType.Latin1;
-							frame.MimeType = "image/jpg";
+							frame.MimeType = "image/jpeg";
 							frame.Type = TagLib.PictureType.Other; // scheint die besten Ergebnisse in allen Playern zu bringen
 							frame.Description = string.Empty;
 							pics[0] = frame;

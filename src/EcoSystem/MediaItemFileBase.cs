@@ -31,12 +31,14 @@ namespace ALDATO.EcoSystem
 				Bitmap retVal;
 				try
 				{
-					var ico = Icon.ExtractAssociatedIcon(this.FilePath);
-					retVal = new Bitmap(ico.Width, ico.Height);
-					using (var g = Graphics.FromImage(retVal))
+					using (var ico = Icon.ExtractAssociatedIcon(this.FilePath))
 					{
-						g.Clear(Color.Transparent);
-						g.DrawIcon(ico, new Rectangle(0, 0, retVal.Width, retVal.Height));
+						retVal = new Bitmap(ico.Width, ico.Height);
+						using (var g = Graphics.FromImage(retVal))
+						{
+							g.Clear(Color.Transparent);
+							g.DrawIcon(ico, new Rectangle(0, 0, retVal.Width, retVal.Height));
+						}
 					}
 				}
 				catch

@@ -113,11 +113,7 @@ namespace ALDATO.Worker
                     compactResponse = AcoustIdWebRequest(job, mediaItem, fingerPrint, duration);
                 }
 
-                // The result of AddToResponseSet is discarded, so this method returns Ready even
-                // when the response was null or had no results.
-                AddToResponseSet(job, mediaItem, compactResponse);
-
-                return ProceedingResult.Ready;
+                return AddToResponseSet(job, mediaItem, compactResponse);
             }
             else
             {
@@ -227,9 +223,7 @@ namespace ALDATO.Worker
                 // Execute request..
                 RestResponse<Response> restResponse = AcoustIdWebRequest(fingerPrint, audioDuration, job.CancellationToken, this.processWorker.SecureKeys);
                 Log<WrkAcoustID>.DataVerbose("Return from Acousticdb", restResponse.Content);
-                // Reads Data.status and results.Count before the null check on Data, so a null
-                // Data throws here.
-                Log<WrkAcoustID>.LogInfo("Acousticdb returned response {0} with {1} results", restResponse.Data.status, restResponse.Data.results.Count);
+                Log<WrkAcoustID>.LogInfo("Acousticdb returned response {0} with {1} results", restResponse.Data?.status, restResponse.Data?.results?.Count);
 
                 if ((restResponse.Data != null) && (restResponse.Data.error != null))
                 {
@@ -259,9 +253,10 @@ namespace ALDATO.Worker
 
                 try
                 {
-                    // The raw content is stored on the item so the next run deserializes it
-                    // instead of calling the service; a failure is only logged.
-                    mediaItem.SavePrivateData(PrivateFrameIdents.AcoustIDResponse, Encoding.UTF8.GetBytes(restResponse.Content));
+                    // The raw content of a cacheable answer is stored on the item so the next run
+                    // deserializes it instead of calling the service; a failure is only logged.
+                    if (canBeCached)
+                        mediaItem.SavePrivateData(PrivateFrameIdents.AcoustIDResponse, Encoding.UTF8.GetBytes(restResponse.Content));
                 }
                 catch (Exception ex)
                 {

@@ -86,8 +86,8 @@ namespace ALDATO.Worker
         var response1 = GetResponse(p.Value, p.Url, CancellationToken.None);
         amazonResponse = response1.Data;
         Log<WrkAmazonImageFromWebApi>.DataVerbose("Content", response1.Content);
-        // Add to cache
-        if (processWorker.Cache != null)
+        // Add to cache, unless the request gave no data
+        if (processWorker.Cache != null && amazonResponse != null)
         {
           // The raw response text is cached, not the parsed object, so a cache hit goes through
           // the same deserializer.

@@ -72,9 +72,8 @@ namespace ALDATO.Worker
             try
             {
                 RestResponse<WrkDiscogsJsonResponse> response = GetResponse(relaseID, job.CancellationToken);
-                // The content is cached without checking the HTTP status, so an error reply body
-                // is also stored and reused.
-                if (base.processWorker.Cache != null)
+                // Only content that gave data is cached, so an error reply is asked again later.
+                if ((base.processWorker.Cache != null) && (response.Data != null))
                 {
                     base.processWorker.Cache.AddString("WrkDiscogsImageFromWebApi_ImageLinks", relaseID, response.Content);
                     Log<WrkDiscogsImageFromWebApi>.LogInfo("For url {0} add to cache", new object[] { relaseID });

@@ -153,11 +153,10 @@ namespace ALDATO.Worker
 
         if (finterprintResponse != null)
         {
-          // The result of ProcessFingerprintResponse is ignored, so a reschedule request for a
-          // track not found still ends in CurrentFullSuccess.
-          ProcessFingerprintResponse(job, mediaItem, finterprintResponse);
+          return ProcessFingerprintResponse(job, mediaItem, finterprintResponse);
         }
-        return ProceedingResult.CurrentFullSuccess;
+        // No answer from the web: asked again when the job is rescheduled.
+        return ProceedingResult.CurrentRescheduleJobWithTimeout;
       }
       return ProceedingResult.PreviousFullFailure;
     }
@@ -336,10 +335,9 @@ namespace ALDATO.Worker
         mediaItem.StoreDebugInfo("lastfm", "xml", response.Content);
       }
       Log<WrkLastfm>.DataVerbose("Webresponse ({0})", response.Content);
-      if (processWorker.Cache != null)
+      if (processWorker.Cache != null && response.Data != null)
       {
-        // The raw content is cached even when the service returned an error body, so such answers
-        // are replayed for the cache lifetime.
+        // Only an answer that gave data is cached, so a failed request is asked again later.
         processWorker.Cache.AddString(CacheType_DataLookup, cacheKey, response.Content);
         Log<WrkLastfm>.LogInfo("LastFm response cached for fingerprint ({0})", cacheKey);
       }
@@ -532,7 +530,7 @@ namespace ALDATO.Worker
           throttleWeb.Release();
         }
         Log<WrkLastfm>.DataVerbose("Webresponse ({0})", response.Content);
-        if (processWorker.Cache != null)
+        if (processWorker.Cache != null && response.Data != null)
         {
           processWorker.Cache.AddString(CacheType_DataLookupTrack, cacheKey, response.Content);
           Log<WrkLastfm>.LogInfo("LastFm response cached for track ({0})", cacheKey);
@@ -603,7 +601,7 @@ namespace ALDATO.Worker
           mediaItem.StoreDebugInfo("lastfm.album", "xml", response.Content);
         }
         Log<WrkLastfm>.DataVerbose("Webresponse ({0})", response.Content);
-        if (processWorker.Cache != null)
+        if (processWorker.Cache != null && response.Data != null)
         {
           processWorker.Cache.AddString(CacheType_DataLookupAlbum, cacheKey, response.Content);
           Log<WrkLastfm>.LogInfo("requesting webresponse returned cache entry. LastFm response cached for album ({0})", cacheKey);

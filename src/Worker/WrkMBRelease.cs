@@ -108,9 +108,9 @@ namespace ALDATO.Worker
 
                 Log<WrkMBRelease>.DataVerbose("TBD4567_CON", respMB.Content);
 
-                // The raw content is stored rather than the parsed object, so a later cache hit
-                // goes through the same XML deserializer.
-                if (processWorker.Cache != null)
+                // The raw content of a parsed answer is stored rather than the parsed object, so a
+                // later cache hit goes through the same XML deserializer; a failed request is not.
+                if (processWorker.Cache != null && respMB.Data != null)
                 {
                     processWorker.Cache.AddString(CacheType_DataLookup, rid.Value, respMB.Content);
                     Log<WrkMBRelease>.LogInfo("TBD7777_ADD_TO_CACHE", rid.Value);
@@ -148,9 +148,8 @@ namespace ALDATO.Worker
                 // exists; the ASIN field wins when both are present.
                 if (!String.IsNullOrEmpty(asin) || relationAmazon != null)
                 {
-                    // Only a null ASIN falls back to the link; an empty ASIN with an Amazon
-                    // relation gives a hint with an empty Value.
-                    if (asin == null)
+                    // A missing or empty ASIN falls back to the link.
+                    if (String.IsNullOrEmpty(asin))
                     {
                         if (relationAmazon != null && relationAmazon.target != null)
                         {

@@ -60,8 +60,7 @@ namespace ALDATO.Worker
             SearchResponse response = null;
             try
             {
-                // A failed request is only logged. The empty list built below is then cached like
-                // a real answer, so the query is not retried while the entry lives.
+                // A failed request is only logged, and its empty list is not cached.
                 response = GetResponse(query, job.CancellationToken);
             }
             catch (Exception exception)
@@ -82,7 +81,7 @@ namespace ALDATO.Worker
             catch (Exception)
             {
             }
-            if (Cache != null)
+            if ((Cache != null) && (response != null))
             {
                 Cache.Add("WrkiTunesSearchImage_ImageQuery", item, ToolBox.Serialization.ToJson(list));
                 Log<WrkiTunesSearchImage>.LogInfo("For query {0} add to cache", new object[] { item });

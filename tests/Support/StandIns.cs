@@ -35,12 +35,12 @@ namespace ALDATO.Tests
 		}
 
 		/// <summary>
-		/// Runs the action with the web services out of reach.
+		/// Runs the action with the web services out of reach, or with WEB_STANDIN at the given address.
 		/// </summary>
-		public static void Offline(Action action)
+		public static void Offline(Action action, string address = "http://127.0.0.1:9")
 		{
 			string standIn = Environment.GetEnvironmentVariable("WEB_STANDIN");
-			Environment.SetEnvironmentVariable("WEB_STANDIN", "http://127.0.0.1:9");
+			Environment.SetEnvironmentVariable("WEB_STANDIN", address);
 			try
 			{
 				action();
@@ -49,6 +49,14 @@ namespace ALDATO.Tests
 			{
 				Environment.SetEnvironmentVariable("WEB_STANDIN", standIn);
 			}
+		}
+
+		/// <summary>
+		/// Runs the action with every service answering 404 with a text page.
+		/// </summary>
+		public static void ErrorPages(Action action)
+		{
+			Offline(action, Environment.GetEnvironmentVariable("WEB_STANDIN") + "/nowhere");
 		}
 
 		static Process Start(string file, string arguments)
