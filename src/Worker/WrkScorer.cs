@@ -18,76 +18,76 @@ namespace ALDATO.Worker
         /// <summary>
         /// Weight per criterion, passed as the criterion weight in ProcessIntern.
         /// </summary>
-        static Dictionary<ScoreItem, double> sq = new Dictionary<ScoreItem, double>();
+        static Dictionary<ScoreItem, double> scoreItemWeights = new Dictionary<ScoreItem, double>();
         /// <summary>
         /// Per-release-type score used by the AlbumType criterion.
         /// </summary>
-        static Dictionary<ReleaseType, double> sr = new Dictionary<ReleaseType, double>();
+        static Dictionary<ReleaseType, double> releaseTypeScores = new Dictionary<ReleaseType, double>();
         /// <summary>
         /// Per-country score keyed by country code string; case must match the code delivered by
         /// the release.
         /// </summary>
-        static Dictionary<string, double> ss = new Dictionary<string, double>();
+        static Dictionary<string, double> countryScores = new Dictionary<string, double>();
         /// <summary>
         /// Per-image-source score used by the ImageSource criterion; embedded is 0 here and is
         /// zeroed again after scoring.
         /// </summary>
-        static Dictionary<InfoSource, double> st = new Dictionary<InfoSource, double>();
+        static Dictionary<InfoSource, double> infoSourceScores = new Dictionary<InfoSource, double>();
 
         static WrkScorer()
         {
-            sq.Add(ScoreItem.ArtistMatches, 1d);
-            sq.Add(ScoreItem.Type, 0.8d);
-            sq.Add(ScoreItem.Country, 0.4d);
-            sq.Add(ScoreItem.Date, 0.3d);
-            sq.Add(ScoreItem.CoverExists, 1.2d);
-            sq.Add(ScoreItem.CoverSize, 0.8d);
-            sq.Add(ScoreItem.OriginalTagMatches, 1.5d);
-            sq.Add(ScoreItem.ImageSource, 1.5d);
-            sq.Add(ScoreItem.ImageHW, 0.5d);
-            sq.Add(ScoreItem.ImageRatioDev, 0.5d);
+            scoreItemWeights.Add(ScoreItem.ArtistMatches, 1d);
+            scoreItemWeights.Add(ScoreItem.Type, 0.8d);
+            scoreItemWeights.Add(ScoreItem.Country, 0.4d);
+            scoreItemWeights.Add(ScoreItem.Date, 0.3d);
+            scoreItemWeights.Add(ScoreItem.CoverExists, 1.2d);
+            scoreItemWeights.Add(ScoreItem.CoverSize, 0.8d);
+            scoreItemWeights.Add(ScoreItem.OriginalTagMatches, 1.5d);
+            scoreItemWeights.Add(ScoreItem.ImageSource, 1.5d);
+            scoreItemWeights.Add(ScoreItem.ImageHW, 0.5d);
+            scoreItemWeights.Add(ScoreItem.ImageRatioDev, 0.5d);
 
             // Every ScoreItem must have a weight; a missing entry fails the static constructor,
             // which makes the whole type unusable rather than failing later on a dictionary lookup
             // in ProcessIntern.
-            if (Enum.GetValues(typeof(ScoreItem)).Length != sq.Count)
+            if (Enum.GetValues(typeof(ScoreItem)).Length != scoreItemWeights.Count)
                 throw new Exception("Missing Score Item in dictionary");
 
-            sr.Add(ReleaseType.Album, 0.6d);
-            sr.Add(ReleaseType.Compilation, 1d);
-            sr.Add(ReleaseType.EP, 0.8d);
-            sr.Add(ReleaseType.Single, 0.2d);
-            sr.Add(ReleaseType.Album_Live, 0.2d);
-            sr.Add(ReleaseType.Album_Studio, 0.1d);
-            sr.Add(ReleaseType.Compilation_Live, 0.1d);
-            sr.Add(ReleaseType.Compilation_Studio, 0.1d);
-            sr.Add(ReleaseType.Album_Compilation, 0.5d);
-            sr.Add(ReleaseType.Album_Soundtrack, 0.5d);
-            sr.Add(ReleaseType.Other, 0.1d);
+            releaseTypeScores.Add(ReleaseType.Album, 0.6d);
+            releaseTypeScores.Add(ReleaseType.Compilation, 1d);
+            releaseTypeScores.Add(ReleaseType.EP, 0.8d);
+            releaseTypeScores.Add(ReleaseType.Single, 0.2d);
+            releaseTypeScores.Add(ReleaseType.Album_Live, 0.2d);
+            releaseTypeScores.Add(ReleaseType.Album_Studio, 0.1d);
+            releaseTypeScores.Add(ReleaseType.Compilation_Live, 0.1d);
+            releaseTypeScores.Add(ReleaseType.Compilation_Studio, 0.1d);
+            releaseTypeScores.Add(ReleaseType.Album_Compilation, 0.5d);
+            releaseTypeScores.Add(ReleaseType.Album_Soundtrack, 0.5d);
+            releaseTypeScores.Add(ReleaseType.Other, 0.1d);
 
             // Same guard for ReleaseType: ItemCriterion needs a weight for every enum value the
             // release data can carry.
-            if (Enum.GetValues(typeof(ReleaseType)).Length != sr.Count)
+            if (Enum.GetValues(typeof(ReleaseType)).Length != releaseTypeScores.Count)
                 throw new Exception("Missing Score Item in dictionary");
 
-            ss.Add("DE", 1d);
-            ss.Add("US", 0.6d);
-            ss.Add("XW", 0.6d);
-            ss.Add("GB", 0.3d);
-            ss.Add("JP", 0.1d);
-            ss.Add("SE", 0.5d);
+            countryScores.Add("DE", 1d);
+            countryScores.Add("US", 0.6d);
+            countryScores.Add("XW", 0.6d);
+            countryScores.Add("GB", 0.3d);
+            countryScores.Add("JP", 0.1d);
+            countryScores.Add("SE", 0.5d);
 
-            st.Add(InfoSource.musicbrainz, 0.2d);
-            st.Add(InfoSource.embedded, 0d);
-            st.Add(InfoSource.fanarttv, 0.9d);
-            st.Add(InfoSource.lastfm, 0.8d);
-            st.Add(InfoSource.slotify, 0.8d);
-            st.Add(InfoSource.discogs, 0.9d);
-            st.Add(InfoSource.deezer, 0.7d);
-            st.Add(InfoSource.itunes, 0.4d);
-            st.Add(InfoSource.coverartarchive, 0.3d);
-            st.Add(InfoSource.wikipedia, 0.8d);
-            st.Add(InfoSource.lidarr, 0.9d);
+            infoSourceScores.Add(InfoSource.musicbrainz, 0.2d);
+            infoSourceScores.Add(InfoSource.embedded, 0d);
+            infoSourceScores.Add(InfoSource.fanarttv, 0.9d);
+            infoSourceScores.Add(InfoSource.lastfm, 0.8d);
+            infoSourceScores.Add(InfoSource.slotify, 0.8d);
+            infoSourceScores.Add(InfoSource.discogs, 0.9d);
+            infoSourceScores.Add(InfoSource.deezer, 0.7d);
+            infoSourceScores.Add(InfoSource.itunes, 0.4d);
+            infoSourceScores.Add(InfoSource.coverartarchive, 0.3d);
+            infoSourceScores.Add(InfoSource.wikipedia, 0.8d);
+            infoSourceScores.Add(InfoSource.lidarr, 0.9d);
 
             // Runs after the defaults and the count checks, so the checks are not repeated for
             // file values: the file overwrites the weights it names and removes none; an info
@@ -120,34 +120,34 @@ namespace ALDATO.Worker
 
 			// The criterion names and weights here are read when the scorer is built, so weights
 			// loaded from the settings file apply only to scorers built afterwards.
-			var bss = new ToolBox.Scorer<IScore>()
-				.AddCriterion(new BooleanCriterion("IsArtistSame", sq[ScoreItem.ArtistMatches]) 
+			var scorer = new ToolBox.Scorer<IScore>()
+				.AddCriterion(new BooleanCriterion("IsArtistSame", scoreItemWeights[ScoreItem.ArtistMatches]) 
 					{
 						GetCritValue = e => ((IScoreRelease)e).IsArtistSame, 
 						HandleItem = e => e is IScoreRelease, 
 						ScoreForNullValue = 0.5
 					})
-					.AddCriterion(new ItemCriterion<ReleaseType>("AlbumType", sq[ScoreItem.Type], sr)
+					.AddCriterion(new ItemCriterion<ReleaseType>("AlbumType", scoreItemWeights[ScoreItem.Type], releaseTypeScores)
 					{
 						GetCritValue = e => ((IScoreRelease)e).Type,
 						HandleItem = e => e is IScoreRelease,
 						ScoreForNullValue = 0.5
 					})
-					.AddCriterion(new ItemCriterion<string>("Country", sq[ScoreItem.Country], ss) 
+					.AddCriterion(new ItemCriterion<string>("Country", scoreItemWeights[ScoreItem.Country], countryScores) 
 					{
 						GetCritValue = e => ((IScoreRelease)e).Country,
 						HandleItem = e => e is IScoreRelease, 
 						ScoreForNullValue = 0.5,
 						ScoreForItemNotFound = 0.5
 					})
-					.AddCriterion(new DateCriterion("Date", sq[ScoreItem.Date], true) 
+					.AddCriterion(new DateCriterion("Date", scoreItemWeights[ScoreItem.Date], true) 
 					{
 						GetCritValue = e => ((IScoreRelease)e).Date,
 						HandleItem = e => e is IScoreRelease, 
 						ScoreForNullValue = 0.75,
 						Ascending = false
 					})
-					.AddCriterion(new NumericCriterion("OriginalTagMatches", sq[ScoreItem.OriginalTagMatches], true) 
+					.AddCriterion(new NumericCriterion("OriginalTagMatches", scoreItemWeights[ScoreItem.OriginalTagMatches], true) 
 					{
 						GetCritValue = e => ((IScoreRelease)e).OriginalTagMatches,
 						HandleItem = e => e is IScoreRelease, 
@@ -156,30 +156,30 @@ namespace ALDATO.Worker
 						Max = 1
 					})
                     // Image
-                    .AddCriterion(new BooleanCriterion("CoverExists", sq[ScoreItem.CoverExists]) 
+                    .AddCriterion(new BooleanCriterion("CoverExists", scoreItemWeights[ScoreItem.CoverExists]) 
 					{
 						GetCritValue = e => ((IScoreResult)e).ImageSize.HasValue, 
 						HandleItem = e => e is IScoreResult
 					})
-					.AddCriterion(new NumericCriterion("CoverSize", sq[ScoreItem.CoverSize], true) 
+					.AddCriterion(new NumericCriterion("CoverSize", scoreItemWeights[ScoreItem.CoverSize], true) 
 					{
 						GetCritValue = e => ((IScoreResult)e).ImageSize,
 						HandleItem = e => e is IScoreResult, 
 						ScoreForNullValue = 0
 					})
-					.AddCriterion(new ItemCriterion<InfoSource>("ImageSource", sq[ScoreItem.ImageSource], st) 
+					.AddCriterion(new ItemCriterion<InfoSource>("ImageSource", scoreItemWeights[ScoreItem.ImageSource], infoSourceScores) 
 					{
 						GetCritValue = e => ((IScoreResult)e).ImageSource,
 						HandleItem = e => e is IScoreResult, 
 						ScoreForNullValue = 0
 					})
-					.AddCriterion(new NumericCriterion("ImageHW", sq[ScoreItem.ImageHW], true) 
+					.AddCriterion(new NumericCriterion("ImageHW", scoreItemWeights[ScoreItem.ImageHW], true) 
 					{
 						GetCritValue = e => ((IScoreResult)e).ImageHW,
 						HandleItem = e => e is IScoreResult,
 						ScoreForNullValue = 0.5
 					})
-					.AddCriterion(new NumericCriterion("ImageRatioDev", sq[ScoreItem.ImageRatioDev], false) 
+					.AddCriterion(new NumericCriterion("ImageRatioDev", scoreItemWeights[ScoreItem.ImageRatioDev], false) 
 					{
 						GetCritValue = e => ((IScoreResult)e).ImageRatioDev,
 						HandleItem = e => e is IScoreResult,
@@ -189,7 +189,7 @@ namespace ALDATO.Worker
 					})
                 ;
 
-            bss.CalcScores(scores);
+            scorer.CalcScores(scores);
 
             // Runs after CalcScores so it overrides whatever the criteria produced: embedded
             // images always end at score 0, even before the album markdown below.
@@ -230,15 +230,15 @@ namespace ALDATO.Worker
                     new XComment("Criterias Score"),
                     new XElement("ScoreItems",
                         new XComment("check ScoreItem enumeration"),
-                        sq.Select(e => new XElement("Item", new XAttribute("Name", e.Key.ToString()), new XAttribute("Value", e.Value)))
+                        scoreItemWeights.Select(e => new XElement("Item", new XAttribute("Name", e.Key.ToString()), new XAttribute("Value", e.Value)))
                     ),
                     new XElement("ReleaseTypes",
                         new XComment("check ReleaseTypes enumeration"),
-                        sr.Select(e => new XElement("Item", new XAttribute("Name", e.Key.ToString()), new XAttribute("Value", e.Value)))
+                        releaseTypeScores.Select(e => new XElement("Item", new XAttribute("Name", e.Key.ToString()), new XAttribute("Value", e.Value)))
                     ),
                     new XElement("InfoSources",
                         new XComment("check InfoSource enumeration"),
-                        st.Select(e => new XElement("Item", new XAttribute("Name", e.Key.ToString()), new XAttribute("Value", e.Value)))
+                        infoSourceScores.Select(e => new XElement("Item", new XAttribute("Name", e.Key.ToString()), new XAttribute("Value", e.Value)))
                     )
                 )
             );
@@ -272,7 +272,7 @@ namespace ALDATO.Worker
 
                         ScoreItem item;
                         if (Enum.TryParse<ScoreItem>(name, true, out item))
-                            sq[item] = value;
+                            scoreItemWeights[item] = value;
                     }
                     foreach (var node in root.Element("ReleaseTypes").Descendants("Item"))
                     {
@@ -281,7 +281,7 @@ namespace ALDATO.Worker
                         
                         ReleaseType item;
                         if (Enum.TryParse<ReleaseType>(name, true, out item))
-                            sr[item] = value;
+                            releaseTypeScores[item] = value;
                     }
                     foreach (var node in root.Element("InfoSources").Descendants("Item"))
                     {
@@ -290,7 +290,7 @@ namespace ALDATO.Worker
 
                         InfoSource item;
                         if (Enum.TryParse<InfoSource>(name, true, out item))
-                            st[item] = value;
+                            infoSourceScores[item] = value;
                     }
                 }
                 catch (Exception ec)
