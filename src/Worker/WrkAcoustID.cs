@@ -15,18 +15,17 @@ using ToolBox;
 
 namespace ALDATO.Worker
 {
-    [WorkerAttribute("{DDDDA954-6325-4F16-B577-4D49A6A2FA4A}")]
-    [CacheLocalAttribute("WrkAcoustID_FingerPrint", 100)]
-    [CacheAzureAttribute("WrkAcoustID_FingerPrint", 100)]
-    [CacheLocalAttribute("WrkAcoustID_FullResults", 20)]
-    [CacheAzureAttribute("WrkAcoustID_FullResults", 20)]
-    [CacheLocalAttribute("WrkAcoustID_DataLookup", 30)]
-    [CacheAzureAttribute("WrkAcoustID_DataLookup", 30)]
+    [WorkerAttribute(sGuid)]
+    [CacheLocalAttribute(CacheType_FingerPrint, 100)]
+    [CacheAzureAttribute(CacheType_FingerPrint, 100)]
+    [CacheLocalAttribute(CacheType_FullResults, 20)]
+    [CacheAzureAttribute(CacheType_FullResults, 20)]
+    [CacheLocalAttribute(CacheType_DataLookup, 30)]
+    [CacheAzureAttribute(CacheType_DataLookup, 30)]
     public partial class WrkAcoustID : WrkBase, IBaseWorker, IBaseWorkerEx, IWorkerGenUID
     {
         /// <summary>
-        /// Must match the GUID in the WorkerAttribute on this class; ID parses this string on each
-        /// access.
+        /// The WorkerAttribute on this class names it; ID parses this string on each access.
         /// </summary>
         public const string sGuid = "{DDDDA954-6325-4F16-B577-4D49A6A2FA4A}";
 

@@ -7,9 +7,9 @@ using ToolBox;
 
 namespace ALDATO.Worker
 {
-    [WorkerAttribute("{77DDC981-CBD1-4498-8B15-4124566D1EC3}")]
-    [CacheLocalAttribute("WrkAmazonImageFromAzureTable_TableQuery", 45)]
-    [CacheAzureAttribute("WrkAmazonImageFromAzureTable_TableQuery", 45)]
+    [WorkerAttribute(sGuid)]
+    [CacheLocalAttribute(CacheType_TableQuery, 45)]
+    [CacheAzureAttribute(CacheType_TableQuery, 45)]
     public class WrkAmazonImageFromAzureTable : WrkAmazonImageBase
     {
         #region ID/GUID/CacheTypes

@@ -13,7 +13,7 @@ namespace ALDATO.Worker
     using System.Threading;
     using ToolBox;
 
-    [CacheLocal("WrkDiscogsImageFromWebApi_ImageLinks", 60), CacheAzure("WrkDiscogsImageFromWebApi_ImageLinks", 60), Worker("{3E1D1A5B-C85F-4A03-BA40-F52165DDF0D0}")]
+    [CacheLocal(CacheType_ImageLinks, 60), CacheAzure(CacheType_ImageLinks, 60), Worker(sGuid)]
     public class WrkDiscogsImageFromWebApi : WrkDiscogsImageBase
     {
         public const string CacheType_ImageLinks = "WrkDiscogsImageFromWebApi_ImageLinks";
@@ -33,7 +33,7 @@ namespace ALDATO.Worker
         public static Throttle throttle { get; private set; }
 
         public static Guid ID =>
-            new Guid("{3E1D1A5B-C85F-4A03-BA40-F52165DDF0D0}");
+            new Guid(sGuid);
 
         protected override void Init()
         {
@@ -63,7 +63,7 @@ namespace ALDATO.Worker
             string content;
             // The raw JSON is cached rather than the parsed object, keyed by release ID, and it is
             // deserialised again on every hit.
-            if ((base.processWorker.Cache != null) && base.processWorker.Cache.GetString("WrkDiscogsImageFromWebApi_ImageLinks", relaseID, out content))
+            if ((base.processWorker.Cache != null) && base.processWorker.Cache.GetString(CacheType_ImageLinks, relaseID, out content))
             {
                 Log<WrkDiscogsImageFromWebApi>.LogInfo("For url {0}", new object[] { relaseID });
                 Log<WrkDiscogsImageFromWebApi>.DataVerbose("{0}", content);
@@ -75,7 +75,7 @@ namespace ALDATO.Worker
                 // Only content that gave data is cached, so an error reply is asked again later.
                 if ((base.processWorker.Cache != null) && (response.Data != null))
                 {
-                    base.processWorker.Cache.AddString("WrkDiscogsImageFromWebApi_ImageLinks", relaseID, response.Content);
+                    base.processWorker.Cache.AddString(CacheType_ImageLinks, relaseID, response.Content);
                     Log<WrkDiscogsImageFromWebApi>.LogInfo("For url {0} add to cache", new object[] { relaseID });
                 }
                 if (base.processWorker.Tracelevel.TraceVerbose)

@@ -12,7 +12,7 @@ namespace ALDATO.Worker
     /// Results are cached both locally and in Azure under the same cache type, with the same value
     /// of 20 given to each cache attribute.
     /// </summary>
-    [CacheLocal(CacheType_ImageQuery, 20), CacheAzure(CacheType_ImageQuery, 20), Worker("{F8581921-FA30-4DF8-910D-AA581FDAD6CC}")]
+    [CacheLocal(CacheType_ImageQuery, 20), CacheAzure(CacheType_ImageQuery, 20), Worker(sGuid)]
     public class WrkGoogleSearchImage : WrkXxxxSearchBase
     {
         public const string CacheType_ImageQuery = "WrkGoogleSearchImage_ImageQuery";
@@ -31,7 +31,7 @@ namespace ALDATO.Worker
         }
 
         public static Guid ID =>
-            new Guid("{F8581921-FA30-4DF8-910D-AA581FDAD6CC}");
+            new Guid(sGuid);
 
         protected override void Init()
         {
@@ -64,7 +64,7 @@ namespace ALDATO.Worker
             string item = query;
             // The cache key is the raw query string, so queries that differ only in case or
             // spacing are cached separately.
-            if ((Cache != null) && Cache.Get("WrkGoogleSearchImage_ImageQuery", item, out buffer))
+            if ((Cache != null) && Cache.Get(CacheType_ImageQuery, item, out buffer))
             {
                 Log<WrkGoogleSearchImage>.LogInfo("For query {0} (Cache)", new object[] { item });
                 return ToolBox.Serialization.FromJson<IEnumerable<WebImageInfo>>(buffer);
@@ -86,7 +86,7 @@ namespace ALDATO.Worker
             List<WebImageInfo> list = ParseHtml(htmlResult, 20, urlTemp);
             if (Cache != null)
             {
-                Cache.Add("WrkGoogleSearchImage_ImageQuery", item, ToolBox.Serialization.ToJson(list));
+                Cache.Add(CacheType_ImageQuery, item, ToolBox.Serialization.ToJson(list));
                 Log<WrkGoogleSearchImage>.LogInfo("For query {0} add to cache", new object[] { item });
             }
             return list;

@@ -10,7 +10,7 @@ using ToolBox;
 
 namespace ALDATO.Worker
 {
-    [Worker("{9C6B739B-7F2B-41BA-A501-3370529B1C11}")]
+    [Worker(sGuid)]
 	public class WrkScorer : WrkBase, IBaseWorker
 	{
         public const string sGuid = "{9C6B739B-7F2B-41BA-A501-3370529B1C11}";

@@ -11,7 +11,7 @@ namespace ALDATO.Worker
     using System.Runtime.InteropServices;
     using ToolBox;
 
-    [Worker("{4970E321-C10D-4697-9356-E78AD1447894}"), CacheAzure("WrkiTunesSearchImage_ImageQuery", 60), CacheLocal("WrkiTunesSearchImage_ImageQuery", 60)]
+    [Worker(sGuid), CacheAzure(CacheType_ImageQuery, 60), CacheLocal(CacheType_ImageQuery, 60)]
     public class WrkiTunesSearchImage : WrkXxxxSearchBase
     {
         public const string CacheType_ImageQuery = "WrkiTunesSearchImage_ImageQuery";
@@ -30,7 +30,7 @@ namespace ALDATO.Worker
         }
 
         public static Guid ID =>
-            new Guid("{4970E321-C10D-4697-9356-E78AD1447894}");
+            new Guid(sGuid);
 
         protected override void Init()
         {
@@ -52,7 +52,7 @@ namespace ALDATO.Worker
         {
             byte[] buffer;
             string item = query;
-            if ((Cache != null) && Cache.Get("WrkiTunesSearchImage_ImageQuery", item, out buffer))
+            if ((Cache != null) && Cache.Get(CacheType_ImageQuery, item, out buffer))
             {
                 Log<WrkiTunesSearchImage>.LogInfo("For query {0} (Cache)", new object[] { item });
                 return ToolBox.Serialization.FromJson<IEnumerable<WebImageInfo>>(buffer);
@@ -83,7 +83,7 @@ namespace ALDATO.Worker
             }
             if ((Cache != null) && (response != null))
             {
-                Cache.Add("WrkiTunesSearchImage_ImageQuery", item, ToolBox.Serialization.ToJson(list));
+                Cache.Add(CacheType_ImageQuery, item, ToolBox.Serialization.ToJson(list));
                 Log<WrkiTunesSearchImage>.LogInfo("For query {0} add to cache", new object[] { item });
             }
             return list;
