@@ -143,9 +143,9 @@ namespace ALDATO.EcoSystem
 			proposal.Lyrics = tag == null ? null : tag.Lyrics;
 			proposal.Genre = tag == null ? null : tag.FirstGenre;
 			proposal.Title = tag == null ? null : tag.Title;
-			proposal.TrackCount = (uint?)(tag == null ? 0 : tag.TrackCount);
-			proposal.TrackNum = (uint?)(tag == null ? 0 : tag.Track);
-			proposal.Year = (uint?)(tag == null ? 0 : tag.Year);
+			proposal.TrackCount = tag == null ? 0 : tag.TrackCount;
+			proposal.TrackNum = tag == null ? 0 : tag.Track;
+			proposal.Year = tag == null ? 0 : tag.Year;
 			proposal.Source = InfoSource.File;
 		}
 

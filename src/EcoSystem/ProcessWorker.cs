@@ -42,8 +42,7 @@ namespace ALDATO.EcoSystem
       Tracelevel = new TraceSwitch( "BinaryCache", "Provides the diagnosis for BinaryCache processing" );
       DegreeOfParallelism = System.Environment.ProcessorCount > 1 ? ( System.Environment.ProcessorCount == 2 ? 4 : 8 ) : 2;
 
-      byte[] keyData = null;
-      keyData = GetKeyDataFromDeveloperFile();
+      byte[] keyData = GetKeyDataFromDeveloperFile();
       IsDeveloperState = keyData != null;
 
       if( keyData == null )
@@ -145,7 +144,7 @@ namespace ALDATO.EcoSystem
       if( ModelSettings.Default.UseLocalCache && ModelSettings.Default.locUseLocalCache )
       {
         cacheLocal = new BinaryCacheFiles( Path.Combine( ToolBox.PathEx.GetUserAppDataPath( true ), "BinaryCache" ), CacheListStorageType.SqlServer )
-        { ValidPeriod = TimeSpan.FromDays( 60 ), CacheDataSize = (long?)( 1 * 1024 * 1024 * 1024 ), Throttle = null, Compressed = true };
+        { ValidPeriod = TimeSpan.FromDays( 60 ), CacheDataSize = 1 * 1024 * 1024 * 1024, Throttle = null, Compressed = true };
         Log<ProcessWorker>.LogInfo( "LocalCache: Size:{0:5.3}MB,Period:{1},Thottle:{2},Path:{3}", cacheLocal.CacheDataSize.GetValueOrDefault() / 1.048576e6f, cacheLocal.ValidPeriod, cacheLocal.Throttle, cacheLocal.Filepath );
       }
       BinaryCacheAzure cacheAzure = null;
@@ -282,8 +281,7 @@ namespace ALDATO.EcoSystem
 
     public byte[] GetKeyDataFromDeveloperFile()
     {
-      string path;
-      path = Path.Combine( ToolBox.PathEx.GetUserAppDataPath( false ), "Aldato-Cfg-Ext.bin" );
+      string path = Path.Combine( ToolBox.PathEx.GetUserAppDataPath( false ), "Aldato-Cfg-Ext.bin" );
       return GetKeyDataFromFile( path );
     }
 
@@ -323,7 +321,7 @@ namespace ALDATO.EcoSystem
       foreach( Type interfaceType in currentAsm.GetTypesWith<WorkerAttribute>( true ) )
       {
         // Get the attribute that holds all other names of the sub string.
-        WorkerAttribute atr = (WorkerAttribute)interfaceType.GetCustomAttributes( typeof( WorkerAttribute ), true ).Cast<WorkerAttribute>().FirstOrDefault();
+        WorkerAttribute atr = interfaceType.GetCustomAttributes( typeof( WorkerAttribute ), true ).Cast<WorkerAttribute>().FirstOrDefault();
 
         this.m_Worker.Add( atr.ID, (IBaseWorker)Activator.CreateInstance( interfaceType, new[] { this } ) );
       }
@@ -331,7 +329,7 @@ namespace ALDATO.EcoSystem
 
     public T GetWorkerIntf<T>( Guid workerID, bool errorIfNotFound = true ) where T : ALDATO.Worker.IBaseWorker
     {
-      IBaseWorker toRet = null;
+      IBaseWorker toRet;
 
       m_Worker.TryGetValue( workerID, out toRet );
 
@@ -346,7 +344,7 @@ namespace ALDATO.EcoSystem
 
     public ALDATO.Worker.IBaseWorker GetWorkerIntf( Guid workerID, bool errorIfNotFound = true )
     {
-      IBaseWorker toRet = null;
+      IBaseWorker toRet;
 
       m_Worker.TryGetValue( workerID, out toRet );
 
@@ -428,9 +426,8 @@ namespace ALDATO.EcoSystem
       int mediaItemsParallel = 0;
       m_JobStarted = true;
 
-      byte[] keyData = null;
       bool jobDone = false;
-      keyData = GetKeyDataFromDeveloperFile();
+      byte[] keyData = GetKeyDataFromDeveloperFile();
       if( keyData == null )
       {
         try
@@ -641,7 +638,7 @@ namespace ALDATO.EcoSystem
       foreach( Type managerType in currentAsm.GetTypesWith<ProceedingAttribute>( true ) )
       {
         // Get the attribute that holds all other names of the sub string.
-        ProceedingAttribute atr = (ProceedingAttribute)managerType.GetCustomAttributes( typeof( ProceedingAttribute ), true ).Cast<ProceedingAttribute>().FirstOrDefault();
+        ProceedingAttribute atr = managerType.GetCustomAttributes( typeof( ProceedingAttribute ), true ).Cast<ProceedingAttribute>().FirstOrDefault();
 
         this.m_Proceedings.Add( atr.ID, (IProceeding)Activator.CreateInstance( managerType, new[] { this } ) );
       }
@@ -649,7 +646,7 @@ namespace ALDATO.EcoSystem
 
     public IProceeding GetProceedingIntf( Guid proceedingID, bool errorIfNotFound = true )
     {
-      IProceeding toRet = null;
+      IProceeding toRet;
 
       m_Proceedings.TryGetValue( proceedingID, out toRet );
 

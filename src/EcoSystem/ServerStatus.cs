@@ -27,13 +27,11 @@ namespace ALDATO.EcoSystem
     {
       get
       {
-        ServerStatusConfig serverStatus = new ServerStatusConfig();
         try
         {
           var container = ProcessWorker.Instance( true ).SO.Blob_Maintenance( false );
           var blob = container.GetBlobReferenceFromServer( @"ServerStatus.xml" );
-          serverStatus = Serialization.FromXml<ServerStatusConfig>( blob.DownloadByteArray() );
-          return serverStatus;
+          return Serialization.FromXml<ServerStatusConfig>( blob.DownloadByteArray() );
         }
         catch( Exception ex )
         {
@@ -94,9 +92,8 @@ namespace ALDATO.EcoSystem
     {
       string toRet = Path.Combine(dir, @"ServerStatus.xml");
 
-      string filePath = toRet;
       byte[] outData = Serialization.ToXml( new ServerStatusConfig() { State = State.Available } );
-      File.WriteAllBytes(filePath, outData);
+      File.WriteAllBytes(toRet, outData);
 
       return toRet;
     }

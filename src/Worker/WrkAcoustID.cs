@@ -91,10 +91,9 @@ namespace ALDATO.Worker
                 Response compactResponse = null;
                 try
                 {
-                    byte[] temp;
                     // A response stored on the item earlier skips both fingerprinting and the web
                     // lookup; unreadable stored data is ignored and recomputed.
-                    temp = mediaItem.LoadPrivateData(PrivateFrameIdents.AcoustIDResponse, null);
+                    byte[] temp = mediaItem.LoadPrivateData(PrivateFrameIdents.AcoustIDResponse, null);
                     if (temp != null)
                     {
                         compactResponse = new Ixrolia.REST.Deserialize.XmlDeserializer().Deserialize<Response>(Encoding.UTF8.GetString(temp));

@@ -63,7 +63,6 @@ namespace ALDATO.Worker
     string GetImageUriFromWebApi(ICoverArtHint p)
     {
       WrkAmazonImageResponse amazonResponse = null;
-      string cachetype = CacheType_ImageLinks;
       Log<WrkAmazonImageFromWebApi>.LogInfo("Try to use Amazone provided by {0}: {1}", p.Url, GetAmazonURL(p.Url));
 
       // The key joins the hint value and the hint URL, so the same product from two URLs is cached
@@ -74,7 +73,7 @@ namespace ALDATO.Worker
       string sresponse;
       // Trying to get from cache
       if (processWorker.Cache != null &&
-        processWorker.Cache.GetString(cachetype, cachekey, out sresponse))
+        processWorker.Cache.GetString(CacheType_ImageLinks, cachekey, out sresponse))
       {
         amazonResponse = new XmlDeserializer().Deserialize<WrkAmazonImageResponse>(sresponse);
         Log<WrkAmazonImageFromWebApi>.LogInfo("Use cached response for {0}", cachekey);
@@ -91,7 +90,7 @@ namespace ALDATO.Worker
         {
           // The raw response text is cached, not the parsed object, so a cache hit goes through
           // the same deserializer.
-          processWorker.Cache.AddString(cachetype, cachekey, response1.Content);
+          processWorker.Cache.AddString(CacheType_ImageLinks, cachekey, response1.Content);
           Log<WrkAmazonImageFromWebApi>.LogInfo("Add response to Cache cached response for {0}", cachekey);
         }
       }
@@ -121,8 +120,7 @@ namespace ALDATO.Worker
         {
           client.HeaderAcceptXml = true;
           client.SetUserAgent(UserAgent);
-          var response = RestHelper.ExecuteWithErrLog<WrkAmazonImageResponse>(client, cancellationToken);
-          return response;
+          return RestHelper.ExecuteWithErrLog<WrkAmazonImageResponse>(client, cancellationToken);
         }
       }
       finally
@@ -304,7 +302,6 @@ namespace ALDATO.Worker
         .SelectMany(a => a.GetDataIntfs<IResult>(), (p, r) => r)
         .Where(r =>
         r._PictureProposal != null &&
-        r._ScoreResult != null &&
         r._ScoreResult != null &&
         r._ScoreResult.ImageSource != null &&
         r._ScoreResult.ImageSource.Value == infoSource

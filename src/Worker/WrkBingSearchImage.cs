@@ -64,7 +64,7 @@ namespace ALDATO.Worker
 		public static IEnumerable<WebImageInfo> GetCoverImageLinks(string query, IBinaryCache Cache, IJob job)
 		{
 			string requestUrl = null;
-			byte[] cacheBytes = null;
+			byte[] cacheBytes;
 			// Cached results are stored as JSON of the parsed image infos, so a hit skips both the
 			// request and the HTML parsing.
 			if (Cache != null && Cache.Get(CacheType_ImageQuery, query, out cacheBytes))

@@ -45,7 +45,7 @@ namespace ALDATO.Worker
             // Discogs hints are tried in descending order of score. After the first one that
             // yields an image with a URI, ExitEnumerationException stops the loop, so at most one
             // cover is added. Any exception is logged by the second delegate.
-            dataIntfs.Where<ICoverArtHint>(s => s.Type == WellKnownCoverHintTypes.DiscogsLink).OrderByDescending<ICoverArtHint, double>(s => s.Score).ForEach(delegate (ICoverArtHint s, int i) {
+            dataIntfs.Where(s => s.Type == WellKnownCoverHintTypes.DiscogsLink).OrderByDescending(s => s.Score).ForEach(delegate (ICoverArtHint s, int i) {
                 Image image = GetOne(GetJsonResponse(job, mediaItem, WrkDiscogsImageBase.ReleaseIDFromUrl(s.Url)));
                 if ((image != null) && !string.IsNullOrEmpty(image.Uri))
                 {
@@ -53,30 +53,30 @@ namespace ALDATO.Worker
                     throw new ExitEnumerationException();
                 }
             }, delegate (Exception exception) {
-                Log<WrkDiscogsImageFromWebApi>.LogError("Web api response error: {0}", new object[] { exception });
+                Log<WrkDiscogsImageFromWebApi>.LogError("Web api response error: {0}", exception);
             });
             return ProceedingResult.Done;
         }
 
-        private WrkDiscogsJsonResponse GetJsonResponse(IJob job, IMediaItem mediaItem, string relaseID)
+        private WrkDiscogsJsonResponse GetJsonResponse(IJob job, IMediaItem mediaItem, string releaseID)
         {
             string content;
             // The raw JSON is cached rather than the parsed object, keyed by release ID, and it is
             // deserialised again on every hit.
-            if ((base.processWorker.Cache != null) && base.processWorker.Cache.GetString(CacheType_ImageLinks, relaseID, out content))
+            if ((base.processWorker.Cache != null) && base.processWorker.Cache.GetString(CacheType_ImageLinks, releaseID, out content))
             {
-                Log<WrkDiscogsImageFromWebApi>.LogInfo("For url {0}", new object[] { relaseID });
+                Log<WrkDiscogsImageFromWebApi>.LogInfo("For url {0}", releaseID);
                 Log<WrkDiscogsImageFromWebApi>.DataVerbose("{0}", content);
                 return new JsonDeserializer().Deserialize<WrkDiscogsJsonResponse>(content);
             }
             try
             {
-                RestResponse<WrkDiscogsJsonResponse> response = GetResponse(relaseID, job.CancellationToken);
+                RestResponse<WrkDiscogsJsonResponse> response = GetResponse(releaseID, job.CancellationToken);
                 // Only content that gave data is cached, so an error reply is asked again later.
                 if ((base.processWorker.Cache != null) && (response.Data != null))
                 {
-                    base.processWorker.Cache.AddString(CacheType_ImageLinks, relaseID, response.Content);
-                    Log<WrkDiscogsImageFromWebApi>.LogInfo("For url {0} add to cache", new object[] { relaseID });
+                    base.processWorker.Cache.AddString(CacheType_ImageLinks, releaseID, response.Content);
+                    Log<WrkDiscogsImageFromWebApi>.LogInfo("For url {0} add to cache", releaseID);
                 }
                 if (base.processWorker.Tracelevel.TraceVerbose)
                 {
@@ -87,12 +87,12 @@ namespace ALDATO.Worker
             }
             catch (Exception exception)
             {
-                Log<WrkDiscogsImageFromWebApi>.LogError("Web api response error: {0}", new object[] { exception });
+                Log<WrkDiscogsImageFromWebApi>.LogError("Web api response error: {0}", exception);
                 return null;
             }
         }
 
-        private static RestResponse<WrkDiscogsJsonResponse> GetResponse(string relaseID, CancellationToken ct)
+        private static RestResponse<WrkDiscogsJsonResponse> GetResponse(string releaseID, CancellationToken ct)
         {
             throttle.WaitOne();
             try
@@ -102,7 +102,7 @@ namespace ALDATO.Worker
                     client.HeaderAcceptJson = true;
                     client.SetUserAgent(WrkBase.UserAgent);
                     RestRequest req = client.GetNewRequest(null);
-                    req.RequestUri = new Uri(req.RequestUri.AbsoluteUri + relaseID);
+                    req.RequestUri = new Uri(req.RequestUri.AbsoluteUri + releaseID);
                     return client.ExecuteWithErrLog<WrkDiscogsJsonResponse>(ct, req, "Web api error: {0}");
                 }
             }
@@ -119,10 +119,10 @@ namespace ALDATO.Worker
                 // An image of type "primary" is preferred, matched case-insensitively. If there is
                 // none, the first image of any type is used. Null is returned when the response or
                 // its image list is missing or empty.
-                Image image = response.Images.FirstOrDefault<Image>(x => string.Equals("primary", x.Type, StringComparison.InvariantCultureIgnoreCase));
+                Image image = response.Images.FirstOrDefault(x => string.Equals("primary", x.Type, StringComparison.InvariantCultureIgnoreCase));
                 if (image == null)
                 {
-                    image = response.Images.FirstOrDefault<Image>();
+                    image = response.Images.FirstOrDefault();
                 }
                 if (image != null)
                 {
@@ -135,21 +135,21 @@ namespace ALDATO.Worker
         [Obsolete("Discogs API benötigt persönlichen Key (bzw. für Bilder download) -> use WrkDiscogsImageFromHttp.xxxx")]
         public static string GetImageUrlFromReleaseUrl(string releaseUrl, CancellationToken cancellationToken)
         {
-            string relaseID = WrkDiscogsImageBase.ReleaseIDFromUrl(releaseUrl);
-            RestResponse<WrkDiscogsJsonResponse> response = GetResponse(relaseID, cancellationToken);
+            string releaseID = WrkDiscogsImageBase.ReleaseIDFromUrl(releaseUrl);
+            RestResponse<WrkDiscogsJsonResponse> response = GetResponse(releaseID, cancellationToken);
             // A successful status with no data is treated as a throttled reply. The request is
-            // retried once after 0x1388 ms (5000 ms), and the outcome of the retry is only logged.
+            // retried once after 5000 ms, and the outcome of the retry is only logged.
             if ((response.Data == null) && response.HttpMessage.IsSuccessStatusCode)
             {
-                Thread.Sleep(0x1388);
-                response = GetResponse(relaseID, cancellationToken);
+                Thread.Sleep(5000);
+                response = GetResponse(releaseID, cancellationToken);
                 if (response.Data == null)
                 {
-                    Log<WrkDiscogsImageFromWebApi>.LogError("DiscogsApi no Cover for {0}!", new object[] { releaseUrl });
+                    Log<WrkDiscogsImageFromWebApi>.LogError("DiscogsApi no Cover for {0}!", releaseUrl);
                 }
                 else
                 {
-                    Log<WrkDiscogsImageFromWebApi>.LogWarning("DiscogsApi requires throttle for {0}!", new object[] { releaseUrl });
+                    Log<WrkDiscogsImageFromWebApi>.LogWarning("DiscogsApi requires throttle for {0}!", releaseUrl);
                 }
             }
             Image one = GetOne(response.Data);

@@ -61,12 +61,11 @@ namespace ALDATO.Worker
         {
             string urlTemp = null;
             byte[] buffer;
-            string item = query;
             // The cache key is the raw query string, so queries that differ only in case or
             // spacing are cached separately.
-            if ((Cache != null) && Cache.Get(CacheType_ImageQuery, item, out buffer))
+            if ((Cache != null) && Cache.Get(CacheType_ImageQuery, query, out buffer))
             {
-                Log<WrkGoogleSearchImage>.LogInfo("For query {0} (Cache)", new object[] { item });
+                Log<WrkGoogleSearchImage>.LogInfo("For query {0} (Cache)", query);
                 return ToolBox.Serialization.FromJson<IEnumerable<WebImageInfo>>(buffer);
             }
             string htmlResult = null;
@@ -86,8 +85,8 @@ namespace ALDATO.Worker
             List<WebImageInfo> list = ParseHtml(htmlResult, 20, urlTemp);
             if (Cache != null)
             {
-                Cache.Add(CacheType_ImageQuery, item, ToolBox.Serialization.ToJson(list));
-                Log<WrkGoogleSearchImage>.LogInfo("For query {0} add to cache", new object[] { item });
+                Cache.Add(CacheType_ImageQuery, query, ToolBox.Serialization.ToJson(list));
+                Log<WrkGoogleSearchImage>.LogInfo("For query {0} add to cache", query);
             }
             return list;
         }
@@ -115,15 +114,15 @@ namespace ALDATO.Worker
             HtmlAgilityPack.HtmlNodeCollection htmlCollection = document.DocumentNode.SelectNodes("//a[contains(., 'Save')]");
             if (htmlCollection != null)
             {
-                htmlCollection.Take<HtmlAgilityPack.HtmlNode>(resultCount).ForEach(delegate (HtmlAgilityPack.HtmlNode x, int i)
+                htmlCollection.Take(resultCount).ForEach(delegate (HtmlAgilityPack.HtmlNode x, int i)
                 {
                     // After URL-decoding, the link is split on '&' and '?' so that each query
                     // parameter becomes its own element, for example "imgurl=...".
                     string[] strArray = x.OuterHtml.UrlDecode().Split(new char[] { '&', '?' });
                     // First throws if no matching parameter exists, so one malformed link stops
                     // the whole parse. Values containing "NaN" are skipped.
-                    string imgUrl = strArray.First<string>(v => (v.StartsWith("imgurl", StringComparison.InvariantCultureIgnoreCase) && !v.Contains("NaN")));
-                    string imgref = strArray.First<string>(v => (v.StartsWith("imgrefurl", StringComparison.InvariantCultureIgnoreCase) && !v.Contains("NaN")));
+                    string imgUrl = strArray.First(v => (v.StartsWith("imgurl", StringComparison.InvariantCultureIgnoreCase) && !v.Contains("NaN")));
+                    string imgref = strArray.First(v => (v.StartsWith("imgrefurl", StringComparison.InvariantCultureIgnoreCase) && !v.Contains("NaN")));
                     webInfos.Add(new WebImageInfo { RefererUrl = imgref.ParseUrlFromOtherUrl(url), ImageUrl = imgUrl.ParseUrlFromOtherUrl(url) });
                 }, null);
             }

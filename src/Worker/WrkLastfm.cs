@@ -435,9 +435,8 @@ namespace ALDATO.Worker
         {
           // cover art
           // small, medium, large, extralarge
-          Image cover = null;
           // Tries cover sizes from largest to smallest and takes the first with a non-empty URL.
-          cover = fPrintTrack.images.Where(i1 => i1.Size == "extralarge" && !string.IsNullOrEmpty(i1.Value)).FirstOrDefault();
+          Image cover = fPrintTrack.images.Where(i1 => i1.Size == "extralarge" && !string.IsNullOrEmpty(i1.Value)).FirstOrDefault();
 
           if (cover == null)
           {

@@ -92,8 +92,7 @@ namespace ALDATO.Worker
                 Log<WrkMBRelease>.LogInfo("TBD4567_COV_FINDER", rid.Value);
                 Log<WrkMBRelease>.DataVerbose("TBD4567_CON", sXmlCache);
 
-                var mbdMB_Relational_Release = new XmlAttributeDeserializer().Deserialize<MBResponseRelease>(sXmlCache);
-                return mbdMB_Relational_Release;
+                return new XmlAttributeDeserializer().Deserialize<MBResponseRelease>(sXmlCache);
             }
             else
             {

@@ -51,10 +51,9 @@ namespace ALDATO.Worker
         public static IEnumerable<WebImageInfo> GetCoverImageLinks(string query, IBinaryCache Cache, IJob job)
         {
             byte[] buffer;
-            string item = query;
-            if ((Cache != null) && Cache.Get(CacheType_ImageQuery, item, out buffer))
+            if ((Cache != null) && Cache.Get(CacheType_ImageQuery, query, out buffer))
             {
-                Log<WrkiTunesSearchImage>.LogInfo("For query {0} (Cache)", new object[] { item });
+                Log<WrkiTunesSearchImage>.LogInfo("For query {0} (Cache)", query);
                 return ToolBox.Serialization.FromJson<IEnumerable<WebImageInfo>>(buffer);
             }
             SearchResponse response = null;
@@ -65,7 +64,7 @@ namespace ALDATO.Worker
             }
             catch (Exception exception)
             {
-                Log<WrkDiscogsImageFromWebApi>.LogError("Web api response error: {0}", new object[] { exception });
+                Log<WrkDiscogsImageFromWebApi>.LogError("Web api response error: {0}", exception);
             }
             List<WebImageInfo> list = new List<WebImageInfo>();
             try
@@ -75,7 +74,7 @@ namespace ALDATO.Worker
                     // Only the first two results are taken, even though up to ten are requested,
                     // and only the 100px artwork link is kept. Any error while mapping is
                     // swallowed, so a partial list can still be cached.
-                    response.Results.Take<ALDATO.Worker.iTunes.Result>(2).ForEach((x, i) => list.Add(new WebImageInfo { ImageUrl = x.artworkUrl100 }), null);
+                    response.Results.Take(2).ForEach((x, i) => list.Add(new WebImageInfo { ImageUrl = x.artworkUrl100 }), null);
                 }
             }
             catch (Exception)
@@ -83,8 +82,8 @@ namespace ALDATO.Worker
             }
             if ((Cache != null) && (response != null))
             {
-                Cache.Add(CacheType_ImageQuery, item, ToolBox.Serialization.ToJson(list));
-                Log<WrkiTunesSearchImage>.LogInfo("For query {0} add to cache", new object[] { item });
+                Cache.Add(CacheType_ImageQuery, query, ToolBox.Serialization.ToJson(list));
+                Log<WrkiTunesSearchImage>.LogInfo("For query {0} add to cache", query);
             }
             return list;
         }
