@@ -113,7 +113,7 @@ namespace ALDATO.Worker
     protected override ProceedingResult ProcessIntern(IJob job, IMediaItem mediaItem)
     {
       var datasource = mediaItem.GetDataIntf<IMediaFile>();
-      ResponseFingerprint finterprintResponse = null;
+      ResponseFingerprint fingerprintResponse = null;
       if (datasource != null)
       {
         // only do this for wav files
@@ -128,13 +128,13 @@ namespace ALDATO.Worker
           var data = mediaItem.LoadPrivateData(PrivateFrameIdents.LastfmResponse);
           if (data != null)
           {
-            finterprintResponse = new XmlDeserializer().Deserialize<ResponseFingerprint>(Encoding.UTF8.GetString(data));
+            fingerprintResponse = new XmlDeserializer().Deserialize<ResponseFingerprint>(Encoding.UTF8.GetString(data));
           }
         }
         catch
         {
         }
-        if (finterprintResponse == null)
+        if (fingerprintResponse == null)
         {
           string fp;
           try
@@ -143,17 +143,17 @@ namespace ALDATO.Worker
           }
           catch (Exception ex)
           {
-            Log<WrkLastfm>.Data("finterprint error", ex, TraceEventType.Error);
+            Log<WrkLastfm>.Data("fingerprint error", ex, TraceEventType.Error);
             // A fingerprint failure is reported as a failure of the previous step rather than of
             // this worker.
             return ProceedingResult.PreviousFullFailure;
           }
-          finterprintResponse = GetFingerprintMetaData(job, mediaItem, fp);
+          fingerprintResponse = GetFingerprintMetaData(job, mediaItem, fp);
         }
 
-        if (finterprintResponse != null)
+        if (fingerprintResponse != null)
         {
-          return ProcessFingerprintResponse(job, mediaItem, finterprintResponse);
+          return ProcessFingerprintResponse(job, mediaItem, fingerprintResponse);
         }
         // No answer from the web: asked again when the job is rescheduled.
         return ProceedingResult.CurrentRescheduleJobWithTimeout;
@@ -466,7 +466,7 @@ namespace ALDATO.Worker
 
             picProp = new PictureProposal(PictureType.CoverFront, img, InfoSource.Lastfm, cover.Value);
             picProp.DebugOut = "img";
-            picProp.AddDataIntf(tp); // for generating artistsifniletit possibility for pictureprovider
+            picProp.AddDataIntf(tp); // gives the picture providers artist and title
             // Falls back to the site root when the track has no page URL.
             var pictureProposalWeblink = new WebLink(InfoSource.Lastfm, string.IsNullOrEmpty(fPrintTrack.url) ? "http://last.fm" : fPrintTrack.url, true);
             picProp.AddDataIntf(pictureProposalWeblink);
