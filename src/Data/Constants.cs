@@ -62,9 +62,7 @@ namespace ALDATO.Data
 	/// </summary>
 	public enum PictureType
 	{
-		FrontCover = 3,
-		Front = FrontCover,
-		CoverFront = FrontCover
+		FrontCover = 3
 	}
 
 	public enum ReleaseType

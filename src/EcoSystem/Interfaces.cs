@@ -75,7 +75,6 @@ namespace ALDATO.EcoSystem
 	public enum ProceedingResult
 	{
 		Ok,
-		OK = Ok,
 		Success,
 		Completed,
 		Done,

@@ -57,7 +57,7 @@ namespace ALDATO.Worker
           Log<WrkAmazonImageFromWebApi>.LogError("Process Error ", WorkerError.NoException, ex);
         });
 
-      return ProceedingResult.OK;
+      return ProceedingResult.Ok;
     }
 
     string GetImageUriFromWebApi(ICoverArtHint p)
@@ -219,11 +219,11 @@ namespace ALDATO.Worker
         .Take(job.Options.MaxPicsPerProvider * 2).ToArray();
       if (!releaseUids.Any())
       {
-        return ProceedingResult.OK;
+        return ProceedingResult.Ok;
       }
 
       this._Process(releaseUids, job, mediaItem, processWorker);
-      return ProceedingResult.OK;
+      return ProceedingResult.Ok;
 
     }
 
@@ -338,7 +338,7 @@ namespace ALDATO.Worker
 
       this._Process(fixedUids, job, albumItem, processWorker);
 
-      return ProceedingResult.OK;
+      return ProceedingResult.Ok;
     }
 
     /// <summary>

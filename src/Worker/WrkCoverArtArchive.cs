@@ -87,7 +87,7 @@ namespace ALDATO.Worker
 			if (imageBytes == null)
 				return null;
 
-			var pictureProposal = new PictureProposal(PictureType.Front, imageBytes,
+			var pictureProposal = new PictureProposal(PictureType.FrontCover, imageBytes,
 				InfoSource.CoverArtArchive, imageUrl) { DebugOut = CacheType_ImageLinks};
 
 			pictureProposal.AddDataIntf(new WebLink(InfoSource.CoverArtArchive, imageUrl, true, true));

@@ -54,7 +54,7 @@ namespace ALDATO.Worker
 			if (imageBytes == null)
 				return null;
 
-			var pictureProposal = new PictureProposal(PictureType.Front, imageBytes, InfoSource.DiscogsArtistSite, imageUrl)
+			var pictureProposal = new PictureProposal(PictureType.FrontCover, imageBytes, InfoSource.DiscogsArtistSite, imageUrl)
 			{
 				DebugOut = "Discogs/Azure"
 			};

@@ -464,7 +464,7 @@ namespace ALDATO.Worker
               continue;
             }
 
-            picProp = new PictureProposal(PictureType.CoverFront, img, InfoSource.Lastfm, cover.Value);
+            picProp = new PictureProposal(PictureType.FrontCover, img, InfoSource.Lastfm, cover.Value);
             picProp.DebugOut = "img";
             picProp.AddDataIntf(tp); // gives the picture providers artist and title
             // Falls back to the site root when the track has no page URL.
