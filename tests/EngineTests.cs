@@ -21,7 +21,7 @@ namespace ALDATO.Tests
 	[Collection("stand-ins")]
 	public class EngineTests
 	{
-		// The proceeding's order of the workers (DESIGN section 8); the scorer runs again after them.
+		// The proceeding's order of the workers; the scorer runs again after them.
 		static readonly Guid[] Order =
 		{
 			WrkAcoustID.ID, WrkLastfm.ID, WrkScorer.ID, WrkMBRelease.ID, WrkCoverArtArchive.ID,
