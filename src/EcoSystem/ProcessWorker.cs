@@ -542,15 +542,15 @@ namespace ALDATO.EcoSystem
                             AlbumTag = m._TagOriginal.Album,
                             ArtistTag = m._TagOriginal.Artist
                           };
-      var filteredItems2 = from m in filteredItems
-                           where !string.IsNullOrEmpty( m.AlbumTag )
-                           group m by m.FileDir + "@" + m.AlbumTag;
-      var filteredItems3 = from m in filteredItems2
-                           where m.Count() > 5
-                           from mc in m
-                           select mc.MediaItem;
+      var itemsByAlbum = from m in filteredItems
+                         where !string.IsNullOrEmpty( m.AlbumTag )
+                         group m by m.FileDir + "@" + m.AlbumTag;
+      var albumTracks = from m in itemsByAlbum
+                        where m.Count() > 5
+                        from mc in m
+                        select mc.MediaItem;
 
-      foreach( IMediaItem mi in filteredItems3 )
+      foreach( IMediaItem mi in albumTracks )
       {
         IAlbumItem ai = mi.CreateAlbumItem();
         if( ai != null )

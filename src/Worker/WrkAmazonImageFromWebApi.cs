@@ -82,15 +82,15 @@ namespace ALDATO.Worker
       // If result is null, get the data from server and add result to cache
       if (amazonResponse == null)
       {
-        var response1 = GetResponse(p.Value, p.Url, CancellationToken.None);
-        amazonResponse = response1.Data;
-        Log<WrkAmazonImageFromWebApi>.DataVerbose("Content", response1.Content);
+        var webResponse = GetResponse(p.Value, p.Url, CancellationToken.None);
+        amazonResponse = webResponse.Data;
+        Log<WrkAmazonImageFromWebApi>.DataVerbose("Content", webResponse.Content);
         // Add to cache, unless the request gave no data
         if (processWorker.Cache != null && amazonResponse != null)
         {
           // The raw response text is cached, not the parsed object, so a cache hit goes through
           // the same deserializer.
-          processWorker.Cache.AddString(CacheType_ImageLinks, cachekey, response1.Content);
+          processWorker.Cache.AddString(CacheType_ImageLinks, cachekey, webResponse.Content);
           Log<WrkAmazonImageFromWebApi>.LogInfo("Add response to Cache cached response for {0}", cachekey);
         }
       }
