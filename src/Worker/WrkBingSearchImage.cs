@@ -15,7 +15,7 @@ namespace ALDATO.Worker
 	[CacheAzure(CacheType_ImageQuery, 20)]
 	[CacheLocal(CacheType_ImageQuery, 20)]
 	[WorkerAttribute(sGuid)]
-	public partial class WrkBingSearchImage : WrkXxxxSearchBase, IWorkerCoverArt
+	public partial class WrkBingSearchImage : WrkSearchImageBase, IWorkerCoverArt
 	{
 		public const string sGuid = "{04294A62-D7D2-40DE-97A4-7957C720FA46}";
 		public static Guid ID

@@ -13,7 +13,7 @@ namespace ALDATO.Worker
     /// of 20 given to each cache attribute.
     /// </summary>
     [CacheLocal(CacheType_ImageQuery, 20), CacheAzure(CacheType_ImageQuery, 20), Worker(sGuid)]
-    public class WrkGoogleSearchImage : WrkXxxxSearchBase
+    public class WrkGoogleSearchImage : WrkSearchImageBase
     {
         public const string CacheType_ImageQuery = "WrkGoogleSearchImage_ImageQuery";
         public const string sGuid = "{F8581921-FA30-4DF8-910D-AA581FDAD6CC}";

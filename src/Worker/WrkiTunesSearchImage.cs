@@ -12,7 +12,7 @@ namespace ALDATO.Worker
     using ToolBox;
 
     [Worker(sGuid), CacheAzure(CacheType_ImageQuery, 60), CacheLocal(CacheType_ImageQuery, 60)]
-    public class WrkiTunesSearchImage : WrkXxxxSearchBase
+    public class WrkiTunesSearchImage : WrkSearchImageBase
     {
         public const string CacheType_ImageQuery = "WrkiTunesSearchImage_ImageQuery";
         public const string sGuid = "{4970E321-C10D-4697-9356-E78AD1447894}";

@@ -21,9 +21,9 @@ namespace ALDATO.Worker
 	/// <summary>
 	/// Base of the workers that find covers with a web image search for the item's tags.
 	/// </summary>
-	public abstract class WrkXxxxSearchBase : WrkBase
+	public abstract class WrkSearchImageBase : WrkBase
 	{
-		public WrkXxxxSearchBase(IProcessWorker processWorker)
+		public WrkSearchImageBase(IProcessWorker processWorker)
 			: base(processWorker) { }
 
 		/// <summary>
