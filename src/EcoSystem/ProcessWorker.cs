@@ -42,7 +42,8 @@ namespace ALDATO.EcoSystem
       Tracelevel = new TraceSwitch( "BinaryCache", "Provides the diagnosis for BinaryCache processing" );
       DegreeOfParallelism = System.Environment.ProcessorCount > 1 ? ( System.Environment.ProcessorCount == 2 ? 4 : 8 ) : 2;
 
-      byte[] keyData = GetKeyDataFromDeveloperFile();
+      byte[] keyData = null;
+      keyData = GetKeyDataFromDeveloperFile();
       IsDeveloperState = keyData != null;
 
       if( keyData == null )
@@ -281,7 +282,8 @@ namespace ALDATO.EcoSystem
 
     public byte[] GetKeyDataFromDeveloperFile()
     {
-      string path = Path.Combine( ToolBox.PathEx.GetUserAppDataPath( false ), "Aldato-Cfg-Ext.bin" );
+      string path;
+      path = Path.Combine( ToolBox.PathEx.GetUserAppDataPath( false ), "Aldato-Cfg-Ext.bin" );
       return GetKeyDataFromFile( path );
     }
 
@@ -426,8 +428,9 @@ namespace ALDATO.EcoSystem
       int mediaItemsParallel = 0;
       m_JobStarted = true;
 
+      byte[] keyData = null;
       bool jobDone = false;
-      byte[] keyData = GetKeyDataFromDeveloperFile();
+      keyData = GetKeyDataFromDeveloperFile();
       if( keyData == null )
       {
         try
